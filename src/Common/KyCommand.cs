@@ -16,7 +16,7 @@ namespace FenriRo.Common
     // It reaches the game's own console: help shows it, it is typed with the
     // command's name, completion suggests it.
     //
-    // Defining a command needs FensaroTools to be loaded.
+    // Defining a command needs FenriRo, the library that defines KyCommand, to be loaded.
     public abstract class KyCommand
     {
         // The name typed in the console. One word, like every game command.
@@ -44,15 +44,15 @@ namespace FenriRo.Common
 
     public static class KyCommands
     {
-        // The plugin GUID of FensaroTools.
-        public const string FensaroToolsGuid = "com.kydldev.FensaroTools";
+        // The plugin GUID of FenriRo, the library that defines KyCommand.
+        public const string FensaroToolsGuid = "com.kydldev.FenriRo";
 
         /// <summary>
         /// Kept in the order added; RegisterAll registers them again in this order.
         /// </summary>
         private static readonly List<KyCommand> Commands = new List<KyCommand>();
 
-        // Registers a command. False when FensaroTools is not loaded, or when a
+        // Registers a command. False when FenriRo is not loaded, or when a
         // command with the same name is already there - the first one wins,
         // because a console command has a single name and there is no prefix
         // to tell them apart.
@@ -68,7 +68,7 @@ namespace FenriRo.Common
             if (command == null || !loaded)
             {
                 ModLog.Verbose(ctx,
-                    $"{nameof(KyCommands)}.Add: '{command?.Name}' not registered - command={command != null}, FensaroTools "
+                    $"{nameof(KyCommands)}.Add: '{command?.Name}' not registered - command={command != null}, FenriRo "
                     + $"loaded={loaded} (rule 33)");
                 return false;
             }

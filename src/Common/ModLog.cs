@@ -320,15 +320,26 @@ namespace FenriRo.Common
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool Every(string key, double seconds, string message)
+        public static bool Every(string key, double seconds, string text)
         {
-            ModContext c = ModContexts.For(Assembly.GetCallingAssembly());
+            return Every(ModContexts.For(Assembly.GetCallingAssembly()), key, seconds, text);
+        }
+
+        // The same at the usual interval of 2 seconds.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool Every(string key, string text)
+        {
+            return Every(ModContexts.For(Assembly.GetCallingAssembly()), key, 2.0, text);
+        }
+
+        private static bool Every(ModContext c, string key, double seconds, string text)
+        {
             // The key is stamped whether or not debug is on, so the interval runs in normal play
             // too.
             bool due = TakeDue(c, key, seconds);
             if (due)
             {
-                string line = "STATUS " + (key ?? "?") + ": " + message;
+                string line = "STATUS " + (key ?? "?") + ": " + text;
                 Verbose(c, line);
                 RaiseNote(c, line);
             }

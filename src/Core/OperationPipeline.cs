@@ -4,6 +4,21 @@ namespace FenriRo.Core
     using System.Collections.Generic;
 
     /// <summary>
+    /// Chain of Responsibility: "may I do this?" as an ordered chain of
+    /// checks. Valid passes the request on; Ignored/Rejected stops it and
+    /// carries the reason. A new situation is one more check appended in
+    /// order; nothing already in the chain is repeated or reordered.
+    /// </summary>
+    public interface IOperationStep<in TInput, TOutput>
+    {
+        /// <summary>
+        /// Every step answers the same question, so the one that refused and the
+        /// one that let it through can be logged the same way (GRASP Polymorphism).
+        /// </summary>
+        OperationResponse<TOutput> Run(TInput input);
+    }
+
+    /// <summary>
     /// A sealed operation: validators run in the order added, the first
     /// non-Success verdict ends the run, otherwise the decision runs.
     /// <see cref="Trace"/> (if set) reports the outcome.

@@ -5,6 +5,9 @@ namespace FenriRo.Core
     /// <summary>The kinds of prefab the test cleanup looks at.</summary>
     public enum CleanupKind
     {
+        /// <summary>Anything else: never removed.</summary>
+        Other,
+
         /// <summary>A dropped item left on the ground.</summary>
         Drop,
 

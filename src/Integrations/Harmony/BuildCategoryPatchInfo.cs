@@ -17,8 +17,8 @@ internal static class BuildCategoryPatchInfo
 
         // Enum.GetValues and GetNames are patched for every enum; the postfixes change only
         // PieceCategory.
-        count += Patch(harmony, AccessTools.Method(typeof(System.Enum), nameof(System.Enum.GetValues)),      typeof(EnumGetValuesCategories), post: true);
-        count += Patch(harmony, AccessTools.Method(typeof(System.Enum), nameof(System.Enum.GetNames)),       typeof(EnumGetNamesCategories),  post: true);
+        count += Patch(harmony, AccessTools.Method(typeof(System.Enum), nameof(System.Enum.GetValues), new[] { typeof(System.Type) }), typeof(EnumGetValuesCategories), post: true);
+        count += Patch(harmony, AccessTools.Method(typeof(System.Enum), nameof(System.Enum.GetNames), new[] { typeof(System.Type) }),  typeof(EnumGetNamesCategories),  post: true);
         // UpdateAvailable needs all three: the prefix grows the lists, the transpiler raises the
         // maximum, and the postfix resizes the selection.
         count += Patch(harmony, AccessTools.Method(typeof(PieceTable),    "UpdateAvailable"), typeof(PieceTableUpdateAvailableCategories), pre: true, post: true, transpiler: true);

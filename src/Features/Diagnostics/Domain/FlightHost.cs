@@ -1033,7 +1033,7 @@ namespace FenriRo.Core
 
         /// <summary>Reports whether <paramref name="key" />'s rate window has elapsed and starts a new one, WITHOUT emitting
         /// anything. Always false while the trace is off.</summary>
-        internal static bool Due(string key, double seconds)
+        internal static bool Due(string key, double seconds = 2.0)
         {
             // This is false while the trace is off, so blocks guarded by Due never build their
             // message.

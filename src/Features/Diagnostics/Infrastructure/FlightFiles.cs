@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using FenriRo.Common;
 using FenriRo.Features.Diagnostics.Domain;
+using CoreLog = FenriRo.Core.CoreLog;
 
 namespace FenriRo.Features.Diagnostics.Infrastructure {
 	// one text file per dump - a file is what can be handed to whoever needs to

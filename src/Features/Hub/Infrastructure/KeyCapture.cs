@@ -101,7 +101,7 @@ namespace FenriRo.Features.Hub.Infrastructure
             List<KeyCode> mods;
             CaptureStep step = KeyCaptureRules.Decide(Pressed, Held, _withModifiers, out main, out mods);
             // No usable key yet: keep listening.
-            if (step == CaptureStep.NoCandidate) { if (CoreLog.Due("KeyCapture.Tick:73", 2.0)) ModLog.Every("KeyCapture.Tick:73", 2.0, "KeyCapture.Tick: returns false (line 73)"); return false; }
+            if (step == CaptureStep.Waiting) { if (CoreLog.Due("KeyCapture.Tick:73", 2.0)) ModLog.Every("KeyCapture.Tick:73", 2.0, "KeyCapture.Tick: returns false (line 73)"); return false; }
 
             Finish(step, main, mods);
             if (CoreLog.Due("KeyCapture.Tick:87", 2.0))

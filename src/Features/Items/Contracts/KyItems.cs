@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FenriRo.Common;
-using FenriRo.Common.Config;
 using FenriRo.Core;
 using FenriRo.Features.Items.Domain;
 using FenriRo.Features.Items.Infrastructure;

@@ -400,7 +400,7 @@ namespace FenriRo.Presentation.Hub.Pages
                 {
                     box.Clear();
                     box.Add(Cell(c.ConfirmText, -1f, UiKit.Text));
-                    box.Add(Sized(UiControls.Button(c.YesText, act, hot: true)));
+                    box.Add(Sized(UiControls.Button(c.YesText, act, primary: true)));
                     box.Add(Sized(UiControls.Button(c.NoText, normal)));
                     // Fonts are scaled again after each swap because the elements are new.
                     ConfigPage.ScaleFonts(box);
