@@ -62,7 +62,7 @@ namespace Host
             Chainloader.PluginInfos.Clear();
         }
 
-        // The game's order: the session, the prefabs, the item database, the language, the
+        // The game's order: the main menu's copy of the item database, the session, the prefabs, the item database, the language, the
         // console, the HUD and the local player.
         private void StartWorld()
         {
@@ -72,7 +72,6 @@ namespace Host
             {
                 new Font { name = font };
             }
-            Make<ZNet>("_ZNet", null);
             GameObject prefabs = new GameObject("_Prefabs");
             prefabs.SetActive(false);
             _world.Add(prefabs);
@@ -91,6 +90,13 @@ namespace Host
             hammerTable.m_categories.AddRange(new[] { global::Piece.PieceCategory.Misc, global::Piece.PieceCategory.Crafting, global::Piece.PieceCategory.BuildingWorkbench, global::Piece.PieceCategory.Furniture });
             hammerTable.m_categoryLabels.AddRange(new[] { "$hud_misc", "$hud_crafting", "$hud_building", "$hud_furniture" });
             List<GameObject> items = new List<GameObject> { wood, stone, resin, hammer };
+            // The main menu copies the game's item database before any world loads.
+            ObjectDB vanilla = prefabs.AddComponent<ObjectDB>();
+            vanilla.m_items.AddRange(items);
+            ObjectDB menu = Make<ObjectDB>("_MenuObjectDB", null);
+            menu.CopyOtherDB(vanilla);
+            Object.Destroy(menu.gameObject);
+            Make<ZNet>("_ZNet", null);
             Make<ZNetScene>("_ZNetScene", s => s.m_prefabs.AddRange(new List<GameObject>(items) { workbench, wall }));
             Make<ObjectDB>("_ObjectDB", db => db.m_items.AddRange(items));
             Localization.instance.SetupLanguage("English");
