@@ -9,7 +9,7 @@ namespace Host
     {
         public static int Main(string[] args)
         {
-            string[] plugins = new[] { "FenriRo.dll", "ExampleMod.dll" }
+            string[] plugins = new[] { "FenriRo.dll", "ExampleMod.dll", "ConfigurationManager.dll" }
                 .Select(f => Path.Combine(System.AppContext.BaseDirectory, f)).Where(File.Exists).ToArray();
             GameHost host = GameHost.Start(args.Length > 0 ? args[0] : "run", plugins);
             string line;
