@@ -1,6 +1,7 @@
 // Stands in for the outside test lab (another mod, served nowhere): the console command
 // "lab HOOK [ARGS...]" finds the static method carrying [TestHook(HOOK)] in the loaded plug-ins,
-// runs it between the lab's log lines and prints what it returns. Not the real lab.
+// runs it as one test of the lab's run, logging the result line, and prints what it returns. A run
+// starts (the lab's reset line) at the first test, and again on "lab" alone. Not the real lab.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -12,11 +13,14 @@ namespace Host
     internal static class Lab
     {
         private static ManualLogSource _log;
+        // A run has started: its tests share the state since the reset line.
+        private static bool _running;
 
         internal static void Register()
         {
             _log ??= Logger.CreateLogSource("DrakesTestLab");
-            new Terminal.ConsoleCommand("lab", "lab HOOK [ARGS...]: runs the plug-ins' test hook HOOK as the test lab does", args => args.Context.AddString(Run(args.Args.Skip(1).ToArray())));
+            _running = false;
+            new Terminal.ConsoleCommand("lab", "lab HOOK [ARGS...]: runs the plug-ins' test hook HOOK as a test of the lab's run; lab alone starts a new run", args => args.Context.AddString(Run(args.Args.Skip(1).ToArray())));
         }
 
         /// <summary>Runs the hook with its arguments; returns the printed result.</summary>
@@ -26,11 +30,19 @@ namespace Host
             MethodInfo method = Chainloader.PluginInfos.Values.Select(p => p.Instance.GetType().Assembly).Distinct()
                 .SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttributes().Any(a => a.GetType().Name == "TestHookAttribute" && (string)a.GetType().GetProperty("Name").GetValue(a) == hook));
-            if (method == null)
+            if (method == null && words.Length > 0)
             {
                 return "lab: no test hook '" + hook + "'";
             }
-            _log.LogInfo("Test state reset.");
+            if (method == null || !_running)
+            {
+                _log.LogInfo("Test state reset.");
+                _running = true;
+            }
+            if (method == null)
+            {
+                return "lab: state reset, a new run starts";
+            }
             string shown;
             bool failed;
             try
@@ -41,7 +53,7 @@ namespace Host
                     : p.HasDefaultValue ? p.DefaultValue : throw new ArgumentException("missing argument " + p.Name)).ToArray();
                 object result = method.Invoke(null, values);
                 shown = result == null ? "(nothing)" : result.ToString();
-                failed = shown.StartsWith("FAIL", StringComparison.Ordinal);
+                failed = result is false || shown.StartsWith("FAIL", StringComparison.Ordinal);
             }
             catch (Exception e)
             {

@@ -258,11 +258,13 @@ public static class KyItems
         Ready = true;
         ModLog.Verbose($"KyItems: {Model.All.Count} prefab(s) ({Contributed.Count} contributed, {Explicit.Count} registered, {fromCategory} more in the 'KY-Items' category) - " + why +
                        (category.HasValue ? "" : " - category not registered") + (changed ? " - changed" : ""));
+        // Every refresh looks at the prefabs: a contribution made once Ready is already in the
+        // model, so ReplaceWith reports no change for it.
+        ItemLookGuard.Check(Model.All);
         // Also raised on the first refresh when the list is not empty, so listeners get the
         // initial list even if ReplaceWith reports no change.
         if (changed || firstReady && Model.All.Count > 0)
         {
-            ItemLookGuard.Check(Model.All);
             RaiseChanged();
         }
     }
