@@ -66,6 +66,10 @@ namespace Host
                     Held.Add(() => ZInput.ReleaseButton(name));
                 }
             }
+            // A whole press: its own frame down, then everything is let go for the line's frame (which sees the
+            // release, and keeps two presses of one button apart).
+            EngineLoop.RunFrame();
+            AfterFrame();
         }
 
         private static bool IsKey(string name, out KeyCode key) => Enum.TryParse(name, true, out key) && !int.TryParse(name, out _);

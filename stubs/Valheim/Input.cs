@@ -66,7 +66,8 @@ public class ZInput
     }
 
     /// <summary>Makes the instance with the game's buttons (the host calls it at start). A gamepad button reads the stand-in's joystick
-    /// KeyCode: A B X Y LB RB Back Start L3 R3 as JoystickButton0-9, LT RT and the d-pad as 10-15;
+    /// KeyCode: A B X Y LB RB Back Start L3 R3 as JoystickButton0-9, LT RT and the d-pad as 10-15, the left stick's
+    /// directions as 16-19;
     /// the game's actions on the pad (JoyUse ...) share those keys and paths.</summary>
     public static void Initialize()
     {
@@ -89,6 +90,10 @@ public class ZInput
             ("JoyDPadDown", KeyCode.JoystickButton13, "<Gamepad>/dpad/down", "D-pad down"),
             ("JoyDPadLeft", KeyCode.JoystickButton14, "<Gamepad>/dpad/left", "D-pad left"),
             ("JoyDPadRight", KeyCode.JoystickButton15, "<Gamepad>/dpad/right", "D-pad right"),
+            ("JoyLStickUp", KeyCode.JoystickButton16, "<Gamepad>/leftStick/up", "L-stick up"),
+            ("JoyLStickDown", KeyCode.JoystickButton17, "<Gamepad>/leftStick/down", "L-stick down"),
+            ("JoyLStickLeft", KeyCode.JoystickButton18, "<Gamepad>/leftStick/left", "L-stick left"),
+            ("JoyLStickRight", KeyCode.JoystickButton19, "<Gamepad>/leftStick/right", "L-stick right"),
             ("JoyJump", KeyCode.JoystickButton0, "<Gamepad>/buttonSouth", "A"),
             ("JoyUse", KeyCode.JoystickButton2, "<Gamepad>/buttonWest", "X"),
             ("JoyBuildMenu", KeyCode.JoystickButton3, "<Gamepad>/buttonNorth", "Y"),

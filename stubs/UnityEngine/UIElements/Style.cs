@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI Toolkit style types (the inline style as set, no style sheets, no layout); not the real engine.
+// Stand-in for Unity's UI Toolkit style types (the inline style as set, no style sheets); not the real engine.
 using System;
 using System.Collections.Generic;
 using UnityEngine.TextCore.Text;
@@ -280,7 +280,7 @@ namespace UnityEngine.UIElements
         public StyleLength width { get; set; }
     }
 
-    /// <summary>The style in use, read from the inline style (no layout engine: sizes are the layout's).</summary>
+    /// <summary>The style in use, read from the inline style; sizes and places are the layout's.</summary>
     public interface IResolvedStyle
     {
         DisplayStyle display { get; }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI Toolkit VisualElement, focus, panel, queries and scheduler (plain tree, no layout engine, no renderer); not the real engine.
+// Stand-in for Unity's UI Toolkit VisualElement, focus, panel, queries and scheduler (plain tree, plain layout in Layout.cs, no renderer); not the real engine.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -227,28 +227,15 @@ namespace UnityEngine.UIElements
 
         public VisualElement Q(string name = null, string className = null) => Q<VisualElement>(name, className);
 
-        /// <summary>No layout engine: the position is style left/top and the size style width/height, in pixels
-        /// or percent of the parent's; zero when not set. A panel's root is the size of the screen.</summary>
-        public Rect layout
-        {
-            get
-            {
-                if (parent == null)
-                {
-                    return onPanel != null ? new Rect(0f, 0f, Screen.width, Screen.height) : default;
-                }
-                Rect p = parent.layout;
-                return new Rect(Px(style.left, p.width), Px(style.top, p.height), Px(style.width, p.width), Px(style.height, p.height));
-            }
-        }
+        /// <summary>The box in the parent, from the plain flex layout (see Layout), computed when read.</summary>
+        public Rect layout => Layout.Place(this, out _);
 
         public Rect worldBound
         {
             get
             {
-                Rect r = layout;
-                Rect p = parent?.worldBound ?? default;
-                return new Rect(p.x + r.x, p.y + r.y, r.width, r.height);
+                Layout.Place(this, out Rect w);
+                return w;
             }
         }
 
@@ -258,15 +245,6 @@ namespace UnityEngine.UIElements
         {
             Rect w = worldBound;
             return new Rect(r.x - w.x, r.y - w.y, r.width, r.height);
-        }
-
-        private static float Px(StyleLength s, float whole)
-        {
-            if (s.keyword != StyleKeyword.Undefined)
-            {
-                return 0f;
-            }
-            return s.value.unit == LengthUnit.Percent ? whole * s.value.value / 100f : s.value.value;
         }
 
         DisplayStyle IResolvedStyle.display => style.display.value;
