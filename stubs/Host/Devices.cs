@@ -10,9 +10,6 @@ namespace Host
 {
     internal static class Devices
     {
-        // What the last press holds, let go after its frame.
-        private static readonly List<Action> Held = new List<Action>();
-
         internal static void Register(GameHost host)
         {
             new Terminal.ConsoleCommand("press", "press KEY[+KEY...]: holds all but the last key or pad button, the last goes down for one frame", Press);
@@ -21,13 +18,6 @@ namespace Host
             new Terminal.ConsoleCommand("screen", "screen: prints the shown UI, one element a line", args => args.Context.AddString(Screen()));
             new Terminal.ConsoleCommand("wait", "wait SECONDS: lets the game run", args => EngineLoop.RunSeconds(args.Args.Length > 1 && float.TryParse(args.Args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s) ? s : 1f));
             new Terminal.ConsoleCommand("quit", "quit: ends the game", args => host.Quitting = true);
-        }
-
-        /// <summary>Lets go of what the last press held.</summary>
-        internal static void AfterFrame()
-        {
-            Held.ForEach(release => release());
-            Held.Clear();
         }
 
         private static void Press(Terminal.ConsoleEventArgs args)
@@ -39,6 +29,8 @@ namespace Host
                 args.Context.AddString("press: unknown key or button '" + unknown + "'");
                 return;
             }
+            // What the press holds, let go after its frame.
+            List<Action> held = new List<Action>();
             for (int i = 0; i < names.Length; i++)
             {
                 string name = names[i];
@@ -53,7 +45,7 @@ namespace Host
                     else
                     {
                         Input.Hold(key);
-                        Held.Add(() => Input.Release(key));
+                        held.Add(() => Input.Release(key));
                     }
                 }
                 else if (last)
@@ -63,13 +55,13 @@ namespace Host
                 else
                 {
                     ZInput.HoldButton(name);
-                    Held.Add(() => ZInput.ReleaseButton(name));
+                    held.Add(() => ZInput.ReleaseButton(name));
                 }
             }
             // A whole press: its own frame down, then everything is let go for the line's frame (which sees the
             // release, and keeps two presses of one button apart).
             EngineLoop.RunFrame();
-            AfterFrame();
+            held.ForEach(release => release());
         }
 
         private static bool IsKey(string name, out KeyCode key) => Enum.TryParse(name, true, out key) && !int.TryParse(name, out _);

@@ -47,7 +47,6 @@ namespace Host
         {
             Console.TryRunCommand(line);
             EngineLoop.RunFrame();
-            Devices.AfterFrame();
         }
 
         /// <summary>The game ends: every plug-in and the world are destroyed (OnDestroy runs).</summary>
