@@ -676,10 +676,13 @@ namespace FenriRo.Integrations.Valheim
 
       // Only the tabs that EXIST are positioned.
       int placed = 0;
-      // Bounded by both counts, so tabs without a table category keep their last position.
-      for (int i = 0; i < nCategories && i < hud.m_pieceCategoryTabs.Length; i++)
+      // A tab's index is its category: the table's categories are placed in their order, one
+      // without a tab is skipped, and tabs of no table category keep their last position.
+      foreach (Piece.PieceCategory category in table.m_categories)
       {
-        RectTransform rect = hud.m_pieceCategoryTabs[i].GetComponent<RectTransform>();
+        if ((int)category < 0 || (int)category >= hud.m_pieceCategoryTabs.Length)
+          continue;
+        RectTransform rect = hud.m_pieceCategoryTabs[(int)category].GetComponent<RectTransform>();
         // Row r lands at pos.y - 41*(r+0.5) for 40-high tabs. In the 10-category example, row 0 is
         // at 66.5 and row 2 at -15.5.
         rect.anchoredPosition = pos + new Vector2(size.x * (placed % maxPerRow),

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FenriRo.Configuration;
 using FenriRo.Features.Hub.Contracts;
 using FenriRo.Features.Hub.Infrastructure;
 using FenriRo.Presentation.Hub.Pages;
@@ -60,6 +61,34 @@ namespace FenriRo.Tests.Ui
                 KyHub.TabShown -= onShown;
                 KyHub.Close();
                 KyHub.RemoveTab(Example, "ui-rows");
+            }
+        }
+
+        [Fact]
+        public void A_page_button_made_by_a_timed_rebuild_logs_under_its_mod_and_its_debug_switch()
+        {
+            const string FenriRo = "com.kydldev.FenriRo";
+            int builds = 0;
+            KyHub.AddPage(FenriRo, "ui-timed", "Timed", () =>
+            {
+                builds++;
+                KyPage page = new KyPage();
+                page.Section("").Button("Polish", null);
+                return page;
+            }, 5, 1);
+            try
+            {
+                KyHub.Open(FenriRo, "ui-timed");
+                _game.Type("wait 2.5");
+                Assert.True(builds > 2);
+                ModSettings.DebugLog.Value = true;
+                Assert.Contains("[FenriRo] Ui: button 'Polish' pressed", _game.LogOf(() => _game.Type("click Polish")));
+            }
+            finally
+            {
+                ModSettings.DebugLog.Value = false;
+                KyHub.Close();
+                KyHub.RemoveTab(FenriRo, "ui-timed");
             }
         }
 

@@ -72,7 +72,7 @@ namespace FenriRo.Presentation.Hub.Pages
 
             // The interval is at least 250 ms. For example, refreshMs 100 gives 250 and refreshMs
             // 1000 gives 1000.
-            var tick = host.schedule.Execute(render).Every(System.Math.Max(250, refreshMs));
+            var tick = host.schedule.Execute(UiLog.Wrap(render)).Every(System.Math.Max(250, refreshMs));
             // Pausing on detach stops a hidden page from calling its builder. The timer resumes
             // when the host is attached again.
             host.RegisterCallback<DetachFromPanelEvent>(_ => tick.Pause());

@@ -56,6 +56,20 @@ namespace FenriRo.Tests.Game.Jobs
         }
 
         [Fact]
+        public void The_shown_build_tabs_sit_side_by_side_in_one_row_with_KY_Items_last()
+        {
+            PieceTable table = Player.m_localPlayer.m_buildPieces;
+            Assert.Equal(KyItems.Category.Value, table.m_categories.Last());
+            Vector2[] at = table.m_categories
+                .Select(c => ((RectTransform)Hud.instance.m_pieceCategoryTabs[(int)c].transform).anchoredPosition).ToArray();
+            for (int i = 1; i < at.Length; i++)
+            {
+                Assert.Equal(at[0].y, at[i].y);
+                Assert.True(at[i].x > at[i - 1].x, "tab " + i + " is not right of tab " + (i - 1));
+            }
+        }
+
+        [Fact]
         public void A_held_mod_item_shows_its_key_hint_rows_instead_of_the_games()
         {
             GameObject item = new GameObject("FenriRoTests_HintItem");
