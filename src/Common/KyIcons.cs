@@ -129,7 +129,7 @@ namespace FenriRo.Common
                 // the frame.
                 float frame = Mathf.Max(bounds.size.x, bounds.size.y) + 0.1f;
                 cam.transform.position = new Vector3(
-                    0f, 0f, frame / Mathf.Tan(request.FieldOfView * Mathf.Deg2Rad) * request.DistanceMultiplier);
+                    0f, 0f, frame * 0.5f / Mathf.Tan(request.FieldOfView * 0.5f * Mathf.Deg2Rad) * request.DistanceMultiplier);
 
                 light.type = LightType.Directional;
                 // The same single-layer mask, so the light falls only on the copy.
