@@ -181,12 +181,15 @@ namespace FenriRo.Common
             if (!IsDebugOn(c)) return;
             long now = Stopwatch.GetTimestamp();
             KeyValuePair<long, int> seen;
-            if (OkSeen.TryGetValue(what, out seen)
-                && (now - seen.Key) / (double)Stopwatch.Frequency < CheckOkSeconds) { OkSeen[what] = new KeyValuePair<long, int>(seen.Key, seen.Value + 1); return; }
-            // Clearing the whole table loses the pending counts, and the next pass of every check
-            // is written at once.
-            if (OkSeen.Count > 500) OkSeen.Clear();            // memory is kept bounded
-            OkSeen[what] = new KeyValuePair<long, int>(now, 0);
+            lock (c.RepeatLock)
+            {
+                if (OkSeen.TryGetValue(what, out seen)
+                    && (now - seen.Key) / (double)Stopwatch.Frequency < CheckOkSeconds) { OkSeen[what] = new KeyValuePair<long, int>(seen.Key, seen.Value + 1); return; }
+                // Clearing the whole table loses the pending counts, and the next pass of every check
+                // is written at once.
+                if (OkSeen.Count > 500) OkSeen.Clear();            // memory is kept bounded
+                OkSeen[what] = new KeyValuePair<long, int>(now, 0);
+            }
             // Example: a check passes at 0 s, then 4 more times before 30 s, then again at 31 s.
             // The line at 31 s ends with "[4 more ... not written]". Seen.Value is 0 when the key
             // was new.

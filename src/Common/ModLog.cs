@@ -188,17 +188,20 @@ namespace FenriRo.Common
             // against Stopwatch.Frequency.
             long now = Stopwatch.GetTimestamp();
             KeyValuePair<long, int> last;
-            if (seen.TryGetValue(what, out last)
-                && (now - last.Key) / (double)Stopwatch.Frequency < CheckOkSeconds)
+            lock (c.RepeatLock)
             {
-                seen[what] = new KeyValuePair<long, int>(last.Key, last.Value + 1);
-                return;
+                if (seen.TryGetValue(what, out last)
+                    && (now - last.Key) / (double)Stopwatch.Frequency < CheckOkSeconds)
+                {
+                    seen[what] = new KeyValuePair<long, int>(last.Key, last.Value + 1);
+                    return;
+                }
+
+                // Past 500 labels every count is lost, and each label writes again on its next pass.
+                if (seen.Count > 500) seen.Clear(); // bound for dynamically built labels
+
+                seen[what] = new KeyValuePair<long, int>(now, 0);
             }
-
-            // Past 500 labels every count is lost, and each label writes again on its next pass.
-            if (seen.Count > 500) seen.Clear(); // bound for dynamically built labels
-
-            seen[what] = new KeyValuePair<long, int>(now, 0);
             // For a label not yet seen, last is the default, so the count is 0 and no suffix is
             // added. A pass at t=0 is written; 12 more by t=30 are counted; a pass at t=31 is
             // written with "[12 more ...]".
