@@ -82,7 +82,7 @@ namespace FenriRo.Core
         {
             // The status name alone answers "did it work";
             // the reason beside it, when there is one, answers why it did not.
-            return Reason.Length == 0 ? Status.ToString() : (Status.ToString() + ": " + Reason);
+            return string.IsNullOrEmpty(Reason) ? Status.ToString() : (Status.ToString() + ": " + Reason);
         }
     }
 }
