@@ -175,7 +175,7 @@ namespace FenriRo.Core
 
             // Example: Rejected with reason "full" prints "Rejected: full", and Success with no
             // reason prints just "Success".
-            if (Reason.Length == 0)
+            if (string.IsNullOrEmpty(Reason))
             {
                 return Status.ToString();
             }

@@ -22,6 +22,16 @@ namespace FenriRo.Tests.Rules
             Assert.Equal(new[] { "pipeline: 0 checks passed - Success" }, lines);
         }
 
+        [Fact]
+        public void ADecisionThatReturnsADefaultResponseIsTracedAsSuccess()
+        {
+            var lines = new List<string>();
+            var pipeline = new OperationPipeline<int, int>("craft", input => default(OperationResponse<int>)) { Trace = lines.Add };
+
+            Assert.True(pipeline.Run(3).IsSuccess);
+            Assert.Equal(new[] { "craft: 0 checks passed - Success" }, lines);
+        }
+
         [Theory]
         [InlineData(ResponseStatus.Rejected, "craft: stopped at check 2 - Rejected: no room")]
         [InlineData(ResponseStatus.Ignored, "craft: stopped at check 2 - Ignored: no room")]
