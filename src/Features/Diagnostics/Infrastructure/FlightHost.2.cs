@@ -280,7 +280,15 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             foreach (KeyValuePair<string, Entry> pair in live)
             {
                 FlightSample sample;
-                if (TrySample(pair.Value, now, out sample)) fresh.Add(new KeyValuePair<string, FlightSample>(pair.Key, sample));
+                bool read;
+                try { read = TrySample(pair.Value, now, out sample); }
+                catch (Exception e)
+                {
+                    sample = default(FlightSample);
+                    read = false;
+                    WarnSoon("FlightRecorder: reading " + pair.Key + " failed: " + e.Message);
+                }
+                if (read) fresh.Add(new KeyValuePair<string, FlightSample>(pair.Key, sample));
                 else if (!pair.Value.Gone) { pair.Value.Gone = true; gone.Add(new KeyValuePair<string, string>(pair.Key, pair.Value.Mod)); }
             }
             lock (Gate)

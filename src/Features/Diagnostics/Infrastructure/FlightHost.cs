@@ -334,7 +334,15 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             foreach (KeyValuePair<string, Entry> kv in snapshot)
             {
                 FlightSample s;
-                if (TrySample(kv.Value, now, out s))
+                bool read;
+                try { read = TrySample(kv.Value, now, out s); }
+                catch (Exception e)
+                {
+                    s = default(FlightSample);
+                    read = false;
+                    WarnSoon("FlightRecorder: reading " + kv.Key + " failed: " + e.Message);
+                }
+                if (read)
                 {
                     samples.Add(new KeyValuePair<string, FlightSample>(kv.Key, s));
                 }
