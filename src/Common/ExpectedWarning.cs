@@ -5,7 +5,7 @@ using System.Threading;
 namespace FenriRo.Common
 {
     // Suppressing an expected warning is dangerous if it stays silenced after
-    // it has stopped being expected (chapter 6.5). A guard is therefore bound
+    // it has stopped being expected. A guard is therefore bound
     // to a scope: it exists while the scope is open and once the scope is
     // closed it lets warnings through again.
     public sealed class ExpectedWarning : IDisposable
@@ -23,7 +23,7 @@ namespace FenriRo.Common
         /// </summary>
         private int _count;
 
-        // The text of the warning this guard expects (chapter 6.5 / 14.1). It
+        // The text of the warning this guard expects. It
         // is public API so a mod can confirm what it is guarding.
         public string Text { get; }
 
@@ -51,7 +51,7 @@ namespace FenriRo.Common
                                    : $"{nameof(ExpectedWarning)}: scope was already closed");
         }
 
-        // Opens a suppression scope (rule 31, chapter 6.5). Warnings whose
+        // Opens a suppression scope. Warnings whose
         // text contains the guard text are taken as expected, until the scope
         // is closed. A guard with an empty text matches nothing.
         internal static ExpectedWarning Open(string text)

@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace FenriRo.Common
 {
-    // A console command a mod defines (chapter 14.2, rule 33).
+    // A console command a mod defines.
     //
     // It reaches the game's own console: help shows it, it is typed with the
     // command's name, completion suggests it.

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace FenriRo.Common
 {
-    // What to draw and how (chapter 12.5).
+    // What to draw and how.
     public sealed class KyIconRequest
     {
         // The object to draw. The whole of it - every MeshFilter with a
@@ -41,7 +41,7 @@ namespace FenriRo.Common
         }
     }
 
-    // Icon rendering (chapter 12.5, step 56). Draws an object's meshes on a
+    // Icon rendering. Draws an object's meshes on a
     // transparent background and returns the result as a sprite.
     //
     // Only the meshes of the object are copied, everything else is dropped.
@@ -107,7 +107,7 @@ namespace FenriRo.Common
             copy.transform.position -= bounds.center;
 
             // The camera and the light are created around the draw and gone
-            // afterwards (rule 46).
+            // afterwards.
             Camera cam = new GameObject("FenriRo_IconCamera").AddComponent<Camera>();
             Light light = new GameObject("FenriRo_IconLight").AddComponent<Light>();
             Sprite sprite;
@@ -218,7 +218,7 @@ namespace FenriRo.Common
             Mesh mesh = filter != null && renderer != null && renderer.enabled ? filter.sharedMesh : null;
             Material[] materials = renderer != null ? renderer.sharedMaterials : null;
             // A skinned mesh is drawn in the pose its renderer is in, so the
-            // copy takes the bones' current positions (chapter 12.5).
+            // copy takes the bones' current positions.
             if (mesh == null && skinned != null && skinned.enabled && skinned.sharedMesh != null)
             {
                 // Baked into a new Mesh, so the original skinned mesh is left as it is.

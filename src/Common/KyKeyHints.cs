@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace FenriRo.Common
 {
-    // One row of a key-hint panel (rule 39): a key, what it does, and how the
+    // One row of a key-hint panel: a key, what it does, and how the
     // hint reacts when the key is rebound.
     //
     // Key is a mod's own config entry, never a copy of its value, so a rebind
@@ -24,7 +24,7 @@ namespace FenriRo.Common
         // What the key does, in plain words: "Make an arrow".
         public string Hint = "";
 
-        // The gamepad setting behind the key (rule 57); a rebind of it marks
+        // The gamepad setting behind the key; a rebind of it marks
         // the panel stale too.
         public KyPadCombo PadCombo;
     }
@@ -34,7 +34,7 @@ namespace FenriRo.Common
         private static readonly Dictionary<string, Panel> Panels =
             new Dictionary<string, Panel>();
 
-        // Registers a panel for one piece (rule 39, step 16).
+        // Registers a panel for one piece.
         //
         // False on an empty piece name, an empty list or a second panel for
         // the same piece - the first one wins.
@@ -70,7 +70,7 @@ namespace FenriRo.Common
                     hint.Key.SettingChanged += (_, __) => panel.Dirty = true;
                 }
             }
-            // The pad setting too (rule 57).
+            // The pad setting too.
             foreach (KyKeyHint hint in rows)
             {
                 if (hint.PadCombo?.Setting != null)

@@ -9,7 +9,7 @@ using FenriRo.ServerSync;
 
 namespace FenriRo.Common
 {
-    // A mod's side of ServerSync (chapter 14.1).
+    // A mod's side of ServerSync.
     //
     // One registered mod is one ConfigSync; its config entries that the server
     // is to decide are added to it. Registering the same mod twice returns the
@@ -59,8 +59,8 @@ namespace FenriRo.Common
             }
         }
 
-        // Puts an existing entry on the sync, so the server's value wins
-        // (chapter 14.1). The entry is the one the mod already registered -
+        // Puts an existing entry on the sync, so the server's value wins.
+        // The entry is the one the mod already registered -
         // this adds it to the list the server copies from. Returns the entry so
         // the call reads as "share this one".
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -82,8 +82,8 @@ namespace FenriRo.Common
             return entry;
         }
 
-        // Puts every admin-only entry of a mod's own config file on the sync
-        // (chapter 14.2 point 9): the entry's description tags mark an entry
+        // Puts every admin-only entry of a mod's own config file on the sync:
+        // the entry's description tags mark an entry
         // whose value only the server may decide.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int ShareAdminOnly(ConfigSync sync, ConfigFile config)

@@ -9,21 +9,20 @@ using UnityEngine;
 
 namespace FenriRo.Common
 {
-    /// <summary>Test laboratory support (lesson D-170): the arena around the first player's
+    /// <summary>Test laboratory support: the arena around the first player's
     ///  position, the flat dry test spot of each mod inside it, and the move there.</summary>
     public static class TestArena
     {
-        /// <summary>The arena radius - the lanes lie on a 70 m circle around the lab start
-        ///  (lesson D-170).</summary>
+        /// <summary>The arena radius - the lanes lie on a 70 m circle around the lab start.</summary>
         public const float ArenaMetres = 70f;
 
-        /// <summary>The area the flatness check reads around a lane (lesson D-170): 40×40 m.</summary>
+        /// <summary>The area the flatness check reads around a lane: 40×40 m.</summary>
         public const float AreaHalf = 20f;
 
-        // Lesson D-170: water deeper than 10 cm above the ground makes a lane wet.
+        // Water deeper than 10 cm above the ground makes a lane wet.
         public const float MaxWater = 0.1f;
 
-        // Lesson D-172: the shortest distance of a spawn point in front of the player.
+        // The shortest distance of a spawn point in front of the player.
         public const float MinSpawnMetres = 16f;
 
         /// <summary>
@@ -46,8 +45,8 @@ namespace FenriRo.Common
         private static bool _known;
         private static Vector3 _start;
 
-        /// <summary>The calling mod's own test spot: once chosen it stays where it is (lesson
-        ///  D-170). Zero until MovePlayer has placed the mod.</summary>
+        /// <summary>The calling mod's own test spot: once chosen it stays where it is.
+        ///  Zero until MovePlayer has placed the mod.</summary>
         public static Vector3 Spot
         {
             // Kept out of line so GetCallingAssembly sees the mod that reads the property, not
@@ -61,10 +60,10 @@ namespace FenriRo.Common
             }
         }
 
-        /// <summary>Move the player to the calling mod's test spot, in one move (lesson D-174):
+        /// <summary>Move the player to the calling mod's test spot, in one move:
         ///  the lab start and its ranked lanes are shared between the mods through the AppDomain,
-        ///  each mod gets its own lane (lessons D-176, D-177). Before the move the world around
-        ///  the spot is cleaned and its terrain put back (lessons D-179, D-182); god mode is
+        ///  each mod gets its own lane. Before the move the world around
+        ///  the spot is cleaned and its terrain put back; god mode is
         ///  switched on.</summary>
         /// <returns>a short report of the move</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -85,7 +84,7 @@ namespace FenriRo.Common
                 return "no player";
             }
 
-            // Lesson D-174: the AppDomain is shared between the mods - the rank is computed ONCE
+            // The AppDomain is shared between the mods - the rank is computed ONCE
             // for all of them, and the start is STICKY: once the test lab exists it stays where it is.
             if (!_known)
             {
@@ -104,7 +103,7 @@ namespace FenriRo.Common
                 }
                 else
                 {
-                    // The first player makes the lab (lesson D-174): the starting point is its
+                    // The first player makes the lab: the starting point is its
                     // centre, the ranked points are its lanes.
                     object start1 = d.GetData(StartKey);
                     // A start already stored by another mod is kept, so the lab centre never
@@ -126,9 +125,9 @@ namespace FenriRo.Common
                 Spots[ctx.Name] = spot;
                 ModLog.Info(ctx, "TestArena: lab start " + _start.ToString("F0") + " -> test spot of " + ctx.Name + " " + spot.ToString("F0") + " (" + Flat(spot - _start).ToString("F0") + " m away)");
             }
-            // The visit cleans the world and puts the terrain back FIRST (lesson D-182).
+            // The visit cleans the world and puts the terrain back FIRST.
             string cleaned = TestWorldCleanup.Run(ctx, spot);
-            // Lesson D-170: one Place = one move = the player is once ON the ground.
+            // One Place = one move = the player is once ON the ground.
             Place(p, spot, Quaternion.identity);
             // Switched on only when it is off, so a second visit leaves god mode on.
             if (!p.InGodMode())
@@ -142,7 +141,7 @@ namespace FenriRo.Common
             return "arena at " + spot.ToString("F0") + ", " + moved.ToString("F0") + " m from the lab start, god " + "mode " + p.InGodMode() + ", " + cleaned;
         }
 
-        /// <summary>A spot in front of the player (lesson D-172): <paramref name="dx"/>/<paramref name="dz"/>
+        /// <summary>A spot in front of the player: <paramref name="dx"/>/<paramref name="dz"/>
         ///  is a horizontal offset from the player's feet; it must point along the player's look
         ///  direction and is lengthened to at least MinSpawnMetres.</summary>
         /// <returns>the ground point, raised a little</returns>
@@ -153,7 +152,7 @@ namespace FenriRo.Common
             ModContext ctx = ModContexts.For(Assembly.GetCallingAssembly());
             Player p = Player.m_localPlayer;
             Vector3 offset = new Vector3(dx, 0f, dz);
-            // THE GUARD (lesson D-172): an item spawned behind the player is an item the player
+            // THE GUARD: an item spawned behind the player is an item the player
             // does not see. Forward is the character's look direction.
             Vector3 ahead = p.GetLookDir();
             // Flattened so that looking up or down does not change which side counts as in front.
@@ -190,7 +189,7 @@ namespace FenriRo.Common
                 ModLog.Verbose("TestArena.Place(p=" + CoreLog.Shown(p) + ", to=" + CoreLog.Shown(to) + ", rot=" + CoreLog.Shown(rot) + ")");
             }
 
-            // Lesson D-173: the body and the transform are set directly, in one move.
+            // The body and the transform are set directly, in one move.
             Rigidbody body = p.GetComponent<Rigidbody>();
             if (body != null)
             {
@@ -227,7 +226,7 @@ namespace FenriRo.Common
             return v.magnitude;
         }
 
-        /// <summary>The lane of a mod (lessons D-176, D-177): the creator mod gets the flattest
+        /// <summary>The lane of a mod: the creator mod gets the flattest
         ///  ranked point, every other mod the next one in rank order. The lane numbers are
         ///  AppDomain-shared with every mod.</summary>
         /// <returns>the mod's test spot</returns>
@@ -283,7 +282,7 @@ namespace FenriRo.Common
                     scored.Add(new KeyValuePair<float, Vector3>(i, c));  // no world: anywhere
                     continue;
                 }
-                // Lesson D-176: LUMPINESS is the height spread of the area, PLUS water: a lane
+                // LUMPINESS is the height spread of the area, PLUS water: a lane
                 // with water in it ranks behind every dry lane.
                 float lowest = float.MaxValue;
                 float highest = float.MinValue;
@@ -310,7 +309,7 @@ namespace FenriRo.Common
                 // dry at 2.5 m scores 2.5, wet at 0.5 m scores 1000.5.
                 float score = (highest - lowest) + (water ? 1000f : 0f);
                 ModLog.Verbose(ctx, "TestArena: direction " + i + " uneven " + (highest - lowest).ToString("F1") + " m, water " + water);
-                // Grounded here: the spot sits just above the ground (lesson D-171).
+                // Grounded here: the spot sits just above the ground.
                 scored.Add(new KeyValuePair<float, Vector3>(score, new Vector3(c.x, z.GetGroundHeight(c) + 0.2f, c.z)));
             }
             // OrderBy is stable, so equal scores keep their angle order.

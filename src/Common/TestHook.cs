@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace FenriRo.Common
 {
-    /// <summary>Marks one in-game test sequence by name (lessons D-127, D-158, D-159).</summary>
+    /// <summary>Marks one in-game test sequence by name.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class TestHookAttribute : Attribute
     {
@@ -19,7 +19,7 @@ namespace FenriRo.Common
         public string Name { get; }
     }
 
-    /// <summary>The in-game test laboratory support (lesson D-127): finds every static
+    /// <summary>The in-game test laboratory support: finds every static
     ///  parameterless string method named Startup_* or World_* in the given class, runs it -
     ///  the return string is the report, "PASS..."/"SKIP..." is a pass, anything else (a "FAIL"
     ///  report, a throw) a fail - logs each result to the mod's log and returns a summary.</summary>

@@ -7,12 +7,12 @@ using UnityEngine;
 
 namespace FenriRo.Common
 {
-    /// <summary>Putting the test zone's terrain back (lesson D-182): every TerrainComp near the
+    /// <summary>Putting the test zone's terrain back: every TerrainComp near the
     ///  test spot is put back to the shape it had when a mod's visit first saw it. The copies
     ///  are AppDomain-shared with every mod, like the cleanup's template.</summary>
     public static class TestTerrainRestore
     {
-        /// <summary>The terrain copy, per area (lesson D-182).</summary>
+        /// <summary>The terrain copy, per area.</summary>
         public const string ZoneSnapshotKey = "Fensaro.TestCleanup.TerrainByZone";
 
         private static readonly AccessTools.FieldRef<TerrainComp, ZNetView> NView = AccessTools.FieldRefAccess<TerrainComp, ZNetView>("m_nview");
@@ -25,7 +25,7 @@ namespace FenriRo.Common
 
         /// <summary>One visit's terrain part: the first visit records every area near the spot
         ///  that exists THEN - its saved bytes ARE the reset shape - and every later visit puts
-        ///  every recorded area whose bytes DIFFER from its copy back to it (lesson D-182).</summary>
+        ///  every recorded area whose bytes DIFFER from its copy back to it.</summary>
         /// <returns>the number of areas put back</returns>
         public static int Run(ModContext ctx, Vector3 spot)
         {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace FenriRo.Common
 {
-    /// <summary>The test world is a testing laboratory (lesson D-179). A visit removes what
+    /// <summary>The test world is a testing laboratory. A visit removes what
     ///  earlier tests left near the test spot. AppDomain-shared with every mod: whichever
     ///  mod's visit comes first takes the template snapshot of every object that exists then,
     ///  and TestCleanupRules decides what may be removed.</summary>
@@ -74,7 +74,7 @@ namespace FenriRo.Common
             }
             int removed = counts[1] + counts[2] + counts[3] + counts[4] + counts[5];
             string msg = "cleanup: removed " + removed.ToString() + " (drops " + counts[1].ToString() + ", creatures " + counts[2].ToString() + ", logs " + counts[3].ToString() + ", stumps " + counts[4].ToString() + ", pieces " + counts[5].ToString() + ")";
-            // Every visit puts the recorded terrain areas back to their first-visit shape (lesson D-182).
+            // Every visit puts the recorded terrain areas back to their first-visit shape.
             msg += ", terrain " + TestTerrainRestore.Run(ctx, spot) + " restored";
             // Only removals are logged here; the terrain restore logs its own writes.
             if (removed > 0)

@@ -6,9 +6,9 @@ namespace FenriRo.Common
 {
     /// <summary>A balance value a mod reads where it USED TO read a const: the fixed value is the
     ///  DEFAULT, an external source may set the value, it can be clamped between two bounds
-    ///  (lesson D-130: a clamp is logged, naming the tunable, the requested value, the bounds
+    ///  (a clamp is logged, naming the tunable, the requested value, the bounds
     ///  and the value used; reversed bounds are swapped), and a listener can be told when the
-    ///  value changes (lesson D-128). Read the VALUE every time, never a copy.</summary>
+    ///  value changes. Read the VALUE every time, never a copy.</summary>
     public sealed class Tunable<T>
     {
         private readonly ModContext _ctx;
@@ -40,7 +40,7 @@ namespace FenriRo.Common
             _value = value;
         }
 
-        /// <summary>A tunable with bounds (lesson D-130 amendment): a value below
+        /// <summary>A tunable with bounds: a value below
         ///  <paramref name="min"/> or above <paramref name="max"/> - by whatever source - is set
         ///  to the bound and logged, naming the tunable, the requested value, the bounds and the
         ///  value used. The bounds are compared with the default comparer of T.</summary>
@@ -85,7 +85,7 @@ namespace FenriRo.Common
         public object Min { get; }
         public object Max { get; }
 
-        /// <summary>The current value - clamped (and logged, lesson D-130) into [Min, Max] when a bound rejects the value.</summary>
+        /// <summary>The current value - clamped (and logged) into [Min, Max] when a bound rejects the value.</summary>
         public T Value
         {
             get

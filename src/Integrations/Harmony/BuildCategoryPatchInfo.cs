@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace FenriRo.Integrations.Harmony;
 
-/// <summary>Installs the D-181 build-category patches by hand: on the game's own methods and on
+/// <summary>Installs the build-category patches by hand: on the game's own methods and on
 /// <see cref="HudCategoryRefresh.Targets"/>, each patch method at priority 0.</summary>
 internal static class BuildCategoryPatchInfo
 {

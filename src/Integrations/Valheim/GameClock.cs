@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace FenriRo.Integrations.Valheim
 {
-    /// <summary>Game time is Unity's Time.time, which is monotonic (lesson D-122).</summary>
+    /// <summary>Game time is Unity's Time.time, which is monotonic.</summary>
     public sealed class GameClock : FenriRo.Core.IClock
     {
         public float Now
