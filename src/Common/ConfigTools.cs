@@ -61,11 +61,11 @@ namespace FenriRo.Common
         public static int ApplyCommaFix(ConfigFile c, string[] lines)
         {
             var ctx = ModContexts.For(Assembly.GetCallingAssembly());
-            var fixed_ = 0;
+            var corrected = 0;
             if (c == null || lines == null)
             {
                 ModLog.Verbose(ctx, "ConfigTools: no saved config lines, comma check not needed");
-                return fixed_;
+                return corrected;
             }
 
             // Lines before the first header are looked up under an empty section name.
@@ -85,11 +85,11 @@ namespace FenriRo.Common
                     continue;
                 }
 
-                fixed_ += FixOne(c, section, m, ctx);
+                corrected += FixOne(c, section, m, ctx);
             }
 
-            ModLog.Verbose(ctx, $"ConfigTools: comma check done, {fixed_} value(s) corrected");
-            return fixed_;
+            ModLog.Verbose(ctx, $"ConfigTools: comma check done, {corrected} value(s) corrected");
+            return corrected;
         }
 
         private static int FixOne(ConfigFile c, string section, Match m, ModContext ctx)
@@ -100,16 +100,16 @@ namespace FenriRo.Common
             // Only an existing float or double entry is changed. Any other line counts 0.
             var entry = c.ContainsKey(def) ? c[def] : null;
             var floatLike = entry != null && (entry.SettingType == typeof(float) || entry.SettingType == typeof(double));
-            var fixed_ = 0;
+            var corrected = 0;
             if (floatLike
-                && double.TryParse(m.Groups["v"].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var has))
+                && double.TryParse(m.Groups["v"].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
             {
                 // The value BepInEx had read, kept for the warning.
                 var boxedValue = entry.BoxedValue;
                 // The boxed value must match SettingType, so float entries get a float and all
                 // others a double.
-                entry.BoxedValue = entry.SettingType == typeof(float) ? (object)(float)has : has;
-                fixed_ = 1;
+                entry.BoxedValue = entry.SettingType == typeof(float) ? (object)(float)parsed : parsed;
+                corrected = 1;
                 ModLog.Warn(
                     ctx,
                     "Config [" + section + "] " + def.Key + " = " + m.Groups["v"].Value +
@@ -119,8 +119,8 @@ namespace FenriRo.Common
                     "). Please use a dot in the config file.");
             }
 
-            ModLog.Verbose(ctx, $"ConfigTools.FixOne: [{section}] {def.Key} -> {fixed_}");
-            return fixed_;
+            ModLog.Verbose(ctx, $"ConfigTools.FixOne: [{section}] {def.Key} -> {corrected}");
+            return corrected;
         }
 
         // Drops config file entries left over from settings that have been removed: BepInEx keeps

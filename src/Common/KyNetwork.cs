@@ -90,7 +90,7 @@ namespace FenriRo.Common
         {
             ModContext ctx = ModContexts.For(Assembly.GetCallingAssembly());
             // Counts the shared entries; it is the return value.
-            int before = 0;
+            int shared = 0;
             int total = 0;
             if (sync == null || config == null)
             {
@@ -98,7 +98,7 @@ namespace FenriRo.Common
                     $"{nameof(KyNetwork)}.{nameof(ShareAdminOnly)}: nothing shared - sync="
                     + $"{(sync == null ? "<none>" : sync.Name)}, config="
                     + $"{(config == null ? "<none>" : config.ConfigFilePath)}");
-                return before;
+                return shared;
             }
             // Walks a copy of the values, not the live collection.
             foreach (ConfigEntryBase entry in new List<ConfigEntryBase>(config.Values))
@@ -107,15 +107,15 @@ namespace FenriRo.Common
                 if (KyNetworkRules.IsAdminOnly(entry.Description?.Tags))
                 {
                     AddUntyped(sync, entry);
-                    before++;
+                    shared++;
                     ModLog.Verbose(ctx,
                         $"{nameof(KyNetwork)}.{nameof(ShareAdminOnly)}: [{entry.Definition.Section}] "
                         + $"{entry.Definition.Key} is admin-only - decided by the server");
                 }
             }
             ModLog.Verbose(ctx,
-                $"{nameof(KyNetwork)}.{nameof(ShareAdminOnly)}: {before} of {total} entr{(total == 1 ? "y" : "ies")} of {sync.Name} shared");
-            return before;
+                $"{nameof(KyNetwork)}.{nameof(ShareAdminOnly)}: {shared} of {total} entr{(total == 1 ? "y" : "ies")} of {sync.Name} shared");
+            return shared;
         }
 
         // AddConfigEntry is generic on the entry's type. One already in hand is

@@ -65,9 +65,8 @@ public static class Loc
         // Plain text replacement, not string.Format, so other braces stay. Example: "Hi {0} {1}"
         // with args ("Ann") gives "Hi Ann {1}".
         if (args != null) for (int i = 0; i < args.Length; i++) text = text.Replace("{" + i + "}", args[i]);
-        string returnValue = text;
         if (CoreLog.Due("Loc.T:70", 2))
-            ModLog.Every("Loc.T:70", 2, string.Format("Loc.T: returns {0} (line 70)", CoreLog.Shown(returnValue!)));
-        return returnValue;
+            ModLog.Every("Loc.T:70", 2, string.Format("Loc.T: returns {0} (line 70)", CoreLog.Shown(text!)));
+        return text;
     }
 }

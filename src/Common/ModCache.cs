@@ -20,10 +20,9 @@ public static class ModCache
         string path = Path.Combine(Paths.CachePath, modName);
         // A no-op when the folder exists, so every call can create it safely.
         Directory.CreateDirectory(path);
-        string returnValue = path;
         if (CoreLog.Due("ModCache.Dir:19", 2))
-            ModLog.Every("ModCache.Dir:19", 2, string.Format("ModCache.Dir: returns {0} (line 19)", CoreLog.Shown(returnValue!)));
-        return returnValue;
+            ModLog.Every("ModCache.Dir:19", 2, string.Format("ModCache.Dir: returns {0} (line 19)", CoreLog.Shown(path!)));
+        return path;
     }
 
     /// <summary>Full path of a file in the mod's cache folder; the folder is created by Dir,

@@ -263,11 +263,11 @@ namespace FenriRo.Common
 
         // Drops the stamps that can no longer appear as a repeat (long past the window), so the
         // set does not grow with server uptime.
-        private static void DropOld(Dictionary<string, double> LastWritten, double now)
+        private static void DropOld(Dictionary<string, double> lastWritten, double now)
         {
             var stale = new List<string>();
-            foreach (var kv in LastWritten) if (now - kv.Value >= RepeatWindowSeconds) stale.Add(kv.Key);
-            foreach (var k in stale) LastWritten.Remove(k);
+            foreach (var kv in lastWritten) if (now - kv.Value >= RepeatWindowSeconds) stale.Add(kv.Key);
+            foreach (var k in stale) lastWritten.Remove(k);
         }
 
         private static void Write(ModContext c, LogLevel level, string message)
@@ -366,17 +366,17 @@ namespace FenriRo.Common
 
         private static bool TakeDue(ModContext c, string key, double seconds)
         {
-            string key2 = key ?? "";
+            string keyOrEmpty = key ?? "";
             double now = Clock.Elapsed.TotalSeconds;
             lock (c.RepeatLock)
             {
                 double last;
-                bool due = !c.EveryLast.TryGetValue(key2, out last) || now - last >= Math.Max(0.0, seconds);
+                bool due = !c.EveryLast.TryGetValue(keyOrEmpty, out last) || now - last >= Math.Max(0.0, seconds);
                 if (due)
                 {
                     // Past the cap the whole set is cleared, so every key becomes due again.
                     if (c.EveryLast.Count > MaxRemembered) c.EveryLast.Clear();
-                    c.EveryLast[key2] = now;
+                    c.EveryLast[keyOrEmpty] = now;
                 }
                 return due;
             }

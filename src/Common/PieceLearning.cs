@@ -27,9 +27,9 @@ namespace FenriRo.Common
             bool on = FenriRo.Core.CoreLog.On;
             if (on) ModLog.Verbose("PieceLearning.KnowsPiece(p=" + FenriRo.Core.CoreLog.Shown(p) + ", piece=" + FenriRo.Core.CoreLog.Shown(piece) + ")");
             // Known means the piece's m_name is in the player's known recipes set.
-            bool behaviourResult = p != null && piece != null && Recipes(p).Contains(piece.m_name);
-            if (on) ModLog.Verbose("PieceLearning.KnowsPiece: returns " + FenriRo.Core.CoreLog.Shown(behaviourResult) + " (line 30)");
-            return behaviourResult;
+            bool known = p != null && piece != null && Recipes(p).Contains(piece.m_name);
+            if (on) ModLog.Verbose("PieceLearning.KnowsPiece: returns " + FenriRo.Core.CoreLog.Shown(known) + " (line 30)");
+            return known;
         }
 
         public static bool KnowsMaterial(Player p, string itemPrefab)
@@ -45,9 +45,9 @@ namespace FenriRo.Common
             // m_name.
             GameObject prefab = ObjectDB.instance.GetItemPrefab(itemPrefab);
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            bool behaviourResult = drop != null && Materials(p).Contains(drop.m_itemData.m_shared.m_name);
-            if (on) ModLog.Verbose("PieceLearning.KnowsMaterial: returns " + FenriRo.Core.CoreLog.Shown(behaviourResult) + " (line 44)");
-            return behaviourResult;
+            bool known = drop != null && Materials(p).Contains(drop.m_itemData.m_shared.m_name);
+            if (on) ModLog.Verbose("PieceLearning.KnowsMaterial: returns " + FenriRo.Core.CoreLog.Shown(known) + " (line 44)");
+            return known;
         }
 
         /// <summary>

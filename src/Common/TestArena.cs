@@ -92,23 +92,23 @@ namespace FenriRo.Common
                 // the cached _start and _ranked.
                 _known = true;
                 AppDomain d = AppDomain.CurrentDomain;
-                object start0 = d.GetData(StartKey);
-                Vector3[] ranked0 = d.GetData(RankedKey) as Vector3[];
+                object savedStart = d.GetData(StartKey);
+                Vector3[] savedRanked = d.GetData(RankedKey) as Vector3[];
                 // Only a complete pair is reused. A start without ranks still leads to a fresh
                 // ranking below.
-                if (start0 is Vector3 && ranked0 != null)
+                if (savedStart is Vector3 && savedRanked != null)
                 {
-                    _start = (Vector3)start0;
-                    _ranked = ranked0;
+                    _start = (Vector3)savedStart;
+                    _ranked = savedRanked;
                 }
                 else
                 {
                     // The first player makes the lab: the starting point is its
                     // centre, the ranked points are its lanes.
-                    object start1 = d.GetData(StartKey);
+                    object existingStart = d.GetData(StartKey);
                     // A start already stored by another mod is kept, so the lab centre never
                     // moves. Only the first caller uses its own player position.
-                    _start = start1 is Vector3 ? (Vector3)start1 : p.transform.position;
+                    _start = existingStart is Vector3 ? (Vector3)existingStart : p.transform.position;
                     // Ranking probes the world around the start, so the centre must be fixed
                     // first.
                     _ranked = Rank(ctx, _start);

@@ -90,20 +90,20 @@ namespace FenriRo.Common
             // Finding no matching method is a fail, not an empty pass.
             if (passed + skipped + failed == 0)
             {
-                string res0000 = "FAIL: " + tests.Name + " has no Startup_* / World_* methods";
+                string noTests = "FAIL: " + tests.Name + " has no Startup_* / World_* methods";
                 if (CoreLog.On)
                 {
-                    ModLog.Verbose("TestLabSupport.RunInGameTests: returns " + CoreLog.Shown(res0000) + " (line 47)");
+                    ModLog.Verbose("TestLabSupport.RunInGameTests: returns " + CoreLog.Shown(noTests) + " (line 47)");
                 }
-                return res0000;
+                return noTests;
             }
             // Skips never fail the run, and a single failure makes the whole summary FAIL.
-            string res0001 = failed == 0 ? "PASS: " + passed + " passed, " + skipped + " skipped" : "FAIL: " + failed + " of " + (passed + skipped + failed) + " failed - " + report;
+            string summary = failed == 0 ? "PASS: " + passed + " passed, " + skipped + " skipped" : "FAIL: " + failed + " of " + (passed + skipped + failed) + " failed - " + report;
             if (CoreLog.On)
             {
-                ModLog.Verbose("TestLabSupport.RunInGameTests: returns " + CoreLog.Shown(res0001) + " (line 48)");
+                ModLog.Verbose("TestLabSupport.RunInGameTests: returns " + CoreLog.Shown(summary) + " (line 48)");
             }
-            return res0001;
+            return summary;
         }
     }
 }

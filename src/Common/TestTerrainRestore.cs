@@ -51,11 +51,11 @@ namespace FenriRo.Common
                 {
                     continue;
                 }
-                Vector3 d0 = comp.transform.position - spot;
-                d0.y = 0f;
+                Vector3 offset = comp.transform.position - spot;
+                offset.y = 0f;
                 // One zone width is added to the cleanup range, so areas whose position lies just
                 // outside it still count.
-                if (d0.magnitude > TestCleanupRules.RangeMetres + TestCleanupRules.ZoneMetres)
+                if (offset.magnitude > TestCleanupRules.RangeMetres + TestCleanupRules.ZoneMetres)
                 {
                     continue;
                 }

@@ -122,12 +122,11 @@ namespace FenriRo.Common
             {
                 kind = CleanupKind.Stump;
             }
-            var res0000 = kind;
             if (CoreLog.On)
             {
-                CoreLog.Verbose("TestWorldCleanup.KindOf: returns " + CoreLog.Shown(res0000) + " (line 62)");
+                CoreLog.Verbose("TestWorldCleanup.KindOf: returns " + CoreLog.Shown(kind) + " (line 62)");
             }
-            return res0000;
+            return kind;
         }
     }
 }

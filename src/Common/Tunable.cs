@@ -125,34 +125,32 @@ namespace FenriRo.Common
             // Both bounds are set by one constructor, so they are null together.
             if (Min == null || Max == null)
             {
-                var res00002l = v;
                 if (FenriRo.Core.CoreLog.Due("Tunable.Clamp:62", 2.0)) {
-                    ModLog.Every("Tunable.Clamp:62", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(res00002l) + " (line 62)");
+                    ModLog.Every("Tunable.Clamp:62", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(v) + " (line 62)");
                 }
-                return res00002l;  // the bounds constructor is not in use: no bounds
+                return v;  // the bounds constructor is not in use: no bounds
             }
             Comparer<T> cmp = Comparer<T>.Default;
             // Comparer<T>.Default throws when T has no ordering, so a bounded Tunable needs a
             // comparable T.
             if (cmp.Compare(v, (T)Min) < 0) {
-                var res00003 = (T)Min;
+                var bound = (T)Min;
                 if (FenriRo.Core.CoreLog.Due("Tunable.Clamp:65", 2.0)) {
-                    ModLog.Every("Tunable.Clamp:65", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(res00003) + " (line 65)");
+                    ModLog.Every("Tunable.Clamp:65", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(bound) + " (line 65)");
                 }
-                return res00003;
+                return bound;
             }
             if (cmp.Compare(v, (T)Max) > 0) {
-                var res00004 = (T)Max;
+                var bound = (T)Max;
                 if (FenriRo.Core.CoreLog.Due("Tunable.Clamp:66", 2.0)) {
-                    ModLog.Every("Tunable.Clamp:66", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(res00004) + " (line 66)");
+                    ModLog.Every("Tunable.Clamp:66", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(bound) + " (line 66)");
                 }
-                return res00004;
+                return bound;
             }
-            var res00005 = v;
             if (FenriRo.Core.CoreLog.Due("Tunable.Clamp:68", 2.0)) {
-                ModLog.Every("Tunable.Clamp:68", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(res00005) + " (line 68)");
+                ModLog.Every("Tunable.Clamp:68", 2.0, "Tunable.Clamp: returns " + FenriRo.Core.CoreLog.Shown(v) + " (line 68)");
             }
-            return res00005;
+            return v;
         }
 
         /// <summary>Declares that an EXTERNAL source sets this value - logged at Verbose. Returns this.</summary>

@@ -41,7 +41,7 @@ namespace FenriRo.Common
                 var already = _patched > 0;
                 if (CoreLog.On)
                 {
-                    ModLog.Verbose("UiInputLock.Install: returns " + CoreLog.Shown((object)already) + " (line 28)");
+                    ModLog.Verbose("UiInputLock.Install: returns " + CoreLog.Shown(already) + " (line 28)");
                 }
 
                 return already;
