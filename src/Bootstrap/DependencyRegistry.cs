@@ -5,7 +5,7 @@ namespace FenriRo.Bootstrap
     using FenriRo.Core;
 
     /// <summary>
-    /// The mod's answers about its prerequisites (PROJECT_RULES 4.2): holds
+    /// The mod's answers about its prerequisites: holds
     /// the trace the feature registry uses for its requirement checks.
     /// </summary>
     internal sealed class DependencyRegistry

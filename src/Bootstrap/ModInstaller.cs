@@ -3,7 +3,7 @@ namespace FenriRo.Bootstrap
     using FenriRo.Core;
 
     /// <summary>
-    /// The installer of this mod's layers (PROJECT_RULES 3.8): the features
+    /// The installer of this mod's layers: the features
     /// and their dependency answers, and the wiring of every feature that
     /// starts. Driven by the entry point. New layers and features register
     /// here; the entry point never wires a feature by itself.
@@ -25,7 +25,7 @@ namespace FenriRo.Bootstrap
 
         internal static ModInstaller Current { get; private set; }
 
-        /// <summary>The dependency answers (PROJECT_RULES 4.2).</summary>
+        /// <summary>The dependency answers.</summary>
         internal DependencyRegistry Deps { get; }
 
         internal FeatureRegistry Features { get; }
@@ -53,7 +53,7 @@ namespace FenriRo.Bootstrap
             return r.IsSuccess;
         }
 
-        /// <summary>Stops the features and drops the installer (play ends, PROJECT_RULES 3.8).</summary>
+        /// <summary>Stops the features and drops the installer (play ends).</summary>
         internal bool Uninstall()
         {
             OperationResponse<int> r = Features.StopAll();
@@ -69,12 +69,12 @@ namespace FenriRo.Bootstrap
                 Current = null;
             }
 
-            bool v_0 = r.IsSuccess;
+            bool stopped = r.IsSuccess;
             if (FenriRo.Core.CoreLog.On)
             {
-                FenriRo.Common.ModLog.Verbose("ModInstaller.Uninstall: returns " + FenriRo.Core.CoreLog.Shown(v_0) + " (line 45)");
+                FenriRo.Common.ModLog.Verbose("ModInstaller.Uninstall: returns " + FenriRo.Core.CoreLog.Shown(stopped) + " (line 45)");
             }
-            return v_0;
+            return stopped;
         }
 
         private void Add(IFeature feature)

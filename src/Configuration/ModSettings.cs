@@ -5,8 +5,8 @@ namespace FenriRo.Configuration
     using UnityEngine;
 
     /// <summary>
-    /// The FenriRo config file: the values that mods share (PROJECT_RULES 10),
-    /// with descriptions per 9.4 and the comma fix of 9.8. The hub reads
+    /// The FenriRo config file: the values that mods share,
+    /// with descriptions and the comma fix. The hub reads
     /// HubKey on every key check, so changing it applies at once.
     /// </summary>
     internal static class ModSettings

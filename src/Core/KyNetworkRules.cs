@@ -8,8 +8,7 @@ namespace FenriRo.Core
 
     /// <summary>
     /// Pure rules for the multiplayer version check and the action
-    /// log's "(admin only)" tag (Valheim-common Sharing + Actions
-    /// 8.4). Level comparison and field reading so they can be tested
+    /// log's "(admin only)" tag. Level comparison and field reading so they can be tested
     /// without the game.
     /// </summary>
     public static class KyNetworkRules
@@ -63,7 +62,7 @@ namespace FenriRo.Core
         /// <summary>
         /// Whether an actions-log group holds no shared update: any
         /// message or effect group marked IsAdminOnly makes the whole
-        /// group admin-only (8.4). Reads the field or property by
+        /// group admin-only. Reads the field or property by
         /// reflection so it runs in tests with plain fake instances;
         /// untagged fakes read as not admin-only.
         /// </summary>

@@ -99,14 +99,13 @@ namespace FenriRo.Core
             // "check 3".
             _names.Add(name ?? ("check " + (_checks.Count + 1)));
             _checks.Add(check);
-            OperationPipeline<TInput, TOutput> r = this;
             if (CoreLog.On)
             {
-                CoreLog.Verbose("OperationPipeline.Validate: returns " + CoreLog.Shown(r) + " (line 40)");
+                CoreLog.Verbose("OperationPipeline.Validate: returns " + CoreLog.Shown(this) + " (line 40)");
             }
 
             // Returns the pipeline itself so Validate calls can be chained.
-            return r;
+            return this;
         }
 
         public OperationResponse<TOutput> Run(TInput input)
@@ -139,12 +138,11 @@ namespace FenriRo.Core
                         Trace(_name + ": stopped at " + _names[i] + " - " + stopped);
                     }
 
-                    OperationResponse<TOutput> r_2 = stopped;
                     if (CoreLog.Due("OperationPipeline.Run:53", 2.0))
                     {
-                        CoreLog.Every("OperationPipeline.Run:53", 2.0, "OperationPipeline.Run: returns " + CoreLog.Shown(r_2) + " (line 53)");
+                        CoreLog.Every("OperationPipeline.Run:53", 2.0, "OperationPipeline.Run: returns " + CoreLog.Shown(stopped) + " (line 53)");
                     }
-                    return r_2;
+                    return stopped;
                 }
             }
 
@@ -155,13 +153,12 @@ namespace FenriRo.Core
                 Trace(_name + ": " + _checks.Count + " checks passed - " + response);
             }
 
-            OperationResponse<TOutput> r_1 = response;
             if (CoreLog.Due("OperationPipeline.Run:57", 2.0))
             {
-                CoreLog.Every("OperationPipeline.Run:57", 2.0, "OperationPipeline.Run: returns " + CoreLog.Shown(r_1) + " (line 57)");
+                CoreLog.Every("OperationPipeline.Run:57", 2.0, "OperationPipeline.Run: returns " + CoreLog.Shown(response) + " (line 57)");
             }
 
-            return r_1;
+            return response;
         }
     }
 }

@@ -25,7 +25,7 @@ namespace FenriRo.Core
     }
 
     /// <summary>
-    /// The test cleanup's decisions, as pure maths (PROJECT_RULES 17.2).
+    /// The test cleanup's decisions, as pure maths.
     /// Within the cleanup range, loose objects (drops and creatures) always
     /// go, while logs, stumps and built pieces go only when they are not part
     /// of the test template; nothing beyond the range is removed. Terrain is
@@ -131,12 +131,11 @@ namespace FenriRo.Core
                 changed = copy[i] != now[i];
             }
 
-            bool r = changed;
             if (CoreLog.On)
             {
-                CoreLog.Verbose("TestCleanupRules.TerrainChanged: returns " + CoreLog.Shown(r) + " (line 44)");
+                CoreLog.Verbose("TestCleanupRules.TerrainChanged: returns " + CoreLog.Shown(changed) + " (line 44)");
             }
-            return r;
+            return changed;
         }
     }
 }

@@ -32,9 +32,8 @@ namespace FenriRo.Features.Diagnostics.Domain
             if (wrote) { _last[k] = now; Written++; }
             else Refused++;
 
-            bool r1 = wrote;
-            if (CoreLog.Due("DumpGate.Allow:46", 2.0)) CoreLog.Every("DumpGate.Allow:46", 2.0, "DumpGate.Allow: returns " + CoreLog.Shown(r1) + " (line 46)");
-            return r1;
+            if (CoreLog.Due("DumpGate.Allow:46", 2.0)) CoreLog.Every("DumpGate.Allow:46", 2.0, "DumpGate.Allow: returns " + CoreLog.Shown(wrote) + " (line 46)");
+            return wrote;
         }
     }
 }

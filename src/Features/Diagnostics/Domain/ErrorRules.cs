@@ -16,12 +16,12 @@ namespace FenriRo.Features.Diagnostics.Domain
 
             // Null mods gives false, and blank names are skipped. The source is compared
             // case-insensitively, but the type match is ordinal.
-            bool r1 = mods != null && mods.Any(m =>
+            bool ours = mods != null && mods.Any(m =>
                     !string.IsNullOrWhiteSpace(m)
                     && (string.Equals(source, m, StringComparison.OrdinalIgnoreCase) || NamesType(text, m)));
 
-            if (CoreLog.On) CoreLog.Verbose(string.Format("ErrorRules.IsOurs: returns {0} (line 22)", r1));
-            return r1;
+            if (CoreLog.On) CoreLog.Verbose(string.Format("ErrorRules.IsOurs: returns {0} (line 22)", ours));
+            return ours;
         }
 
         // A type is spelled `Namespace.Type`, so look for the mod's name with a dot
@@ -31,17 +31,16 @@ namespace FenriRo.Features.Diagnostics.Domain
         internal static bool NamesType(string text, string mod)
         {
             if (CoreLog.On) CoreLog.Verbose("ErrorRules.NamesType(text=" + text + ", mod=" + mod + ")");
-            bool r1 = false;
+            bool named = false;
 
             if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(mod))
             {
-                bool r2 = r1;
-                if (CoreLog.On) CoreLog.Verbose(string.Format("ErrorRules.NamesType: returns {0} (line 30)", r2));
-                return r2;
+                if (CoreLog.On) CoreLog.Verbose(string.Format("ErrorRules.NamesType: returns {0} (line 30)", named));
+                return named;
             }
             string prefix = mod + ".";
             int i = text.IndexOf(prefix, StringComparison.Ordinal);
-            while (i >= 0 && !r1)
+            while (i >= 0 && !named)
             {
                 // The start of the text counts as a space, so a match at index 0 can be isolated.
                 char before = i == 0 ? ' ' : text[i - 1];
@@ -50,15 +49,14 @@ namespace FenriRo.Features.Diagnostics.Domain
                 // "Foo.bar" do not.
                 bool isolated = !char.IsLetterOrDigit(before) && before != '_' && before != '.';
                 bool names = after < text.Length && (char.IsUpper(text[after]) || text[after] == '_');
-                r1 = isolated && names;
+                named = isolated && names;
                 // The next search starts at i + 1, so overlapping occurrences are tried; the loop
                 // ends at the first hit.
                 i = text.IndexOf(prefix, i + 1, StringComparison.Ordinal);
             }
 
-            bool result = r1;
-            if (CoreLog.On) CoreLog.Verbose(string.Format("ErrorRules.NamesType: returns {0} (line 42)", result));
-            return result;
+            if (CoreLog.On) CoreLog.Verbose(string.Format("ErrorRules.NamesType: returns {0} (line 42)", named));
+            return named;
         }
 
         // The exception's first line is its own type and message, cut to at most
@@ -69,9 +67,9 @@ namespace FenriRo.Features.Diagnostics.Domain
             string first = (text ?? "").Split('\n')[0].TrimEnd('\r');
             // The "..." is added after the cut, so a cut line is max + 3 chars: max 5 turns
             // "abcdefgh" into "abcde...". A negative max leaves just "...".
-            string r1 = first.Length <= max ? first : first.Substring(0, Math.Max(0, max)) + "...";
-            if (CoreLog.IsOn()) CoreLog.Verbose(string.Format("ErrorRules.FirstLine: {0} char(s), max {1} -> {2}", first.Length, max, r1.Length));
-            return r1;
+            string line = first.Length <= max ? first : first.Substring(0, Math.Max(0, max)) + "...";
+            if (CoreLog.IsOn()) CoreLog.Verbose(string.Format("ErrorRules.FirstLine: {0} char(s), max {1} -> {2}", first.Length, max, line.Length));
+            return line;
         }
     }
 }

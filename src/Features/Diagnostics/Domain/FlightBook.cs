@@ -49,7 +49,7 @@ namespace FenriRo.Features.Diagnostics.Domain
         {
             if (CoreLog.Due("Track.Start", 2.0)) CoreLog.Every("Track.Start", 2.0, "Track.Start(key=" + CoreLog.Shown(key) + ", mod=" + CoreLog.Shown(mod) + ", label=" + CoreLog.Shown(label) + ", now=" + CoreLog.Shown(now) + ")");
             // Null or empty keys are never tracked, so this returns false.
-            if (string.IsNullOrEmpty(key)) { bool r1 = IsTracked(key); if (CoreLog.Due("Track.Start:59", 2.0)) CoreLog.Every("Track.Start:59", 2.0, "Track.Start: returns " + CoreLog.Shown(r1) + " (line 59)"); return r1; }
+            if (string.IsNullOrEmpty(key)) { bool tracked = IsTracked(key); if (CoreLog.Due("Track.Start:59", 2.0)) CoreLog.Every("Track.Start:59", 2.0, "Track.Start: returns " + CoreLog.Shown(tracked) + " (line 59)"); return tracked; }
             Track t;
             // Starting a key that is already tracked keeps its samples and only refreshes mod,
             // label, activity and the gone mark.
@@ -64,9 +64,9 @@ namespace FenriRo.Features.Diagnostics.Domain
             t.LastActivity = now;
             // Any negative GoneAt means "not gone"; -1 is the marker used throughout.
             t.GoneAt = -1.0;
-            bool r2 = IsTracked(key);
-            if (CoreLog.Due("Track.Start:72", 2.0)) CoreLog.Every("Track.Start:72", 2.0, "Track.Start: returns " + CoreLog.Shown(r2) + " (line 72)");
-            return r2;
+            bool started = IsTracked(key);
+            if (CoreLog.Due("Track.Start:72", 2.0)) CoreLog.Every("Track.Start:72", 2.0, "Track.Start: returns " + CoreLog.Shown(started) + " (line 72)");
+            return started;
         }
 
         internal bool Stop(string key)
@@ -80,27 +80,27 @@ namespace FenriRo.Features.Diagnostics.Domain
             if (CoreLog.Due("Track.Add", 2.0)) CoreLog.Every("Track.Add", 2.0, "Track.Add(key=" + CoreLog.Shown(key) + ", sample=" + CoreLog.Shown(sample) + ")");
             Track t;
             // A sample for an unknown key is dropped; nothing here starts a track implicitly.
-            if (key == null || !_tracks.TryGetValue(key, out t)) { bool r1 = IsTracked(key); if (CoreLog.Due("Track.Add:86", 2.0)) CoreLog.Every("Track.Add:86", 2.0, "Track.Add: returns " + CoreLog.Shown(r1) + " (line 86)"); return r1; }
+            if (key == null || !_tracks.TryGetValue(key, out t)) { bool tracked = IsTracked(key); if (CoreLog.Due("Track.Add:86", 2.0)) CoreLog.Every("Track.Add:86", 2.0, "Track.Add: returns " + CoreLog.Shown(tracked) + " (line 86)"); return tracked; }
             t.Samples.Add(sample);
             // LastActivity orders tracks in a dump, and a fresh sample also cancels an earlier
             // gone mark.
             t.LastActivity = sample.Time;
             t.GoneAt = -1.0;
-            bool r2 = t.Samples.Count > 0;
-            if (CoreLog.Due("Track.Add:92", 2.0)) CoreLog.Every("Track.Add:92", 2.0, "Track.Add: returns " + CoreLog.Shown(r2) + " (line 92)");
-            return r2;
+            bool added = t.Samples.Count > 0;
+            if (CoreLog.Due("Track.Add:92", 2.0)) CoreLog.Every("Track.Add:92", 2.0, "Track.Add: returns " + CoreLog.Shown(added) + " (line 92)");
+            return added;
         }
 
         internal bool MarkGone(string key, double now)
         {
             if (CoreLog.Due("Track.MarkGone", 2.0)) CoreLog.Every("Track.MarkGone", 2.0, "Track.MarkGone(key=" + CoreLog.Shown(key) + ", now=" + CoreLog.Shown(now) + ")");
             Track t;
-            if (key == null || !_tracks.TryGetValue(key, out t)) { bool r1 = IsTracked(key); if (CoreLog.Due("Track.MarkGone:102", 2.0)) CoreLog.Every("Track.MarkGone:102", 2.0, "Track.MarkGone: returns " + CoreLog.Shown(r1) + " (line 102)"); return r1; }
+            if (key == null || !_tracks.TryGetValue(key, out t)) { bool tracked = IsTracked(key); if (CoreLog.Due("Track.MarkGone:102", 2.0)) CoreLog.Every("Track.MarkGone:102", 2.0, "Track.MarkGone: returns " + CoreLog.Shown(tracked) + " (line 102)"); return tracked; }
             // Repeated calls therefore do not push the prune deadline back.
             if (t.GoneAt < 0.0) t.GoneAt = now;  // keep the FIRST timestamp
-            bool r2 = t.GoneAt >= 0.0;
-            if (CoreLog.Due("Track.MarkGone:110", 2.0)) CoreLog.Every("Track.MarkGone:110", 2.0, "Track.MarkGone: returns " + CoreLog.Shown(r2) + " (line 110)");
-            return r2;
+            bool gone = t.GoneAt >= 0.0;
+            if (CoreLog.Due("Track.MarkGone:110", 2.0)) CoreLog.Every("Track.MarkGone:110", 2.0, "Track.MarkGone: returns " + CoreLog.Shown(gone) + " (line 110)");
+            return gone;
         }
 
         // Drops tracks that have been gone longer than the given time.
@@ -112,9 +112,9 @@ namespace FenriRo.Features.Diagnostics.Domain
             // and dropped after it.
             var doomed = _tracks.Where(kv => kv.Value.GoneAt >= 0.0 && (now - kv.Value.GoneAt) > goneSeconds).Select(kv => kv.Key).ToList();
             foreach (string k in doomed) _tracks.Remove(k);
-            int r1 = doomed.Count;
-            if (CoreLog.Due("Track.Prune:124", 2.0)) CoreLog.Every("Track.Prune:124", 2.0, "Track.Prune: returns " + CoreLog.Shown(r1) + " (line 124)");
-            return r1;
+            int removed = doomed.Count;
+            if (CoreLog.Due("Track.Prune:124", 2.0)) CoreLog.Every("Track.Prune:124", 2.0, "Track.Prune: returns " + CoreLog.Shown(removed) + " (line 124)");
+            return removed;
         }
 
         internal int Note(FlightNote note) { return _notes.Add(note); }
@@ -161,9 +161,9 @@ namespace FenriRo.Features.Diagnostics.Domain
                 sb.AppendLine().Append('(').Append(_tracks.Count - maxTracks).AppendLine(" more tracked object(s) not written)");
             }
 
-            string r1 = sb.ToString();
-            if (CoreLog.Due("Track.Format:172", 2.0)) CoreLog.Every("Track.Format:172", 2.0, "Track.Format: returns " + CoreLog.Shown(r1) + " (line 172)");
-            return r1;
+            string dump = sb.ToString();
+            if (CoreLog.Due("Track.Format:172", 2.0)) CoreLog.Every("Track.Format:172", 2.0, "Track.Format: returns " + CoreLog.Shown(dump) + " (line 172)");
+            return dump;
         }
 
         // ── internals ─────────────────────────────────────────────────────

@@ -58,12 +58,12 @@ namespace FenriRo.Features.Diagnostics.Domain
             // Count stops at the capacity, so once the ring first fills it stays equal to Capacity
             // on every later add.
             if (Count < _items.Length) Count++;
-            var _ret = Count;
+            var count = Count;
             if (FenriRo.Core.CoreLog.Due("FlightRing.Add:52", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("FlightRing.Add:52", 2, "FlightRing.Add: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 52)");
+                FenriRo.Core.CoreLog.Every("FlightRing.Add:52", 2, "FlightRing.Add: returns " + FenriRo.Core.CoreLog.Shown(count) + " (line 52)");
             }
-            return _ret;
+            return count;
         }
 
         /// <summary>A copy of what the ring holds, oldest first. <paramref name="keep" />, when given, gathers only the items it
@@ -85,12 +85,11 @@ namespace FenriRo.Features.Diagnostics.Domain
                 if (keep == null || keep(item)) list.Add(item);
             }
 
-            var _ret2 = list;
             if (FenriRo.Core.CoreLog.Due("FlightRing.Items:69", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("FlightRing.Items:69", 2, "FlightRing.Items: returns " + FenriRo.Core.CoreLog.Shown(_ret2) + " (line 69)");
+                FenriRo.Core.CoreLog.Every("FlightRing.Items:69", 2, "FlightRing.Items: returns " + FenriRo.Core.CoreLog.Shown(list) + " (line 69)");
             }
-            return _ret2;
+            return list;
         }
     }
 }
@@ -155,9 +154,9 @@ namespace FenriRo.Features.Diagnostics.Domain
             if (source != LabSource || string.IsNullOrEmpty(text))
             {
                 // test is still null here, so this always returns false.
-                var _ret = test != null;
-                if (FenriRo.Core.CoreLog.IsOn()) FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 34)");
-                return _ret;
+                var matched = test != null;
+                if (FenriRo.Core.CoreLog.IsOn()) FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(matched) + " (line 34)");
+                return matched;
             }
 
             System.Text.RegularExpressions.Match match;
@@ -173,16 +172,16 @@ namespace FenriRo.Features.Diagnostics.Domain
                 // A match that runs past the 200 ms timeout counts as no result instead of
                 // throwing to the caller.
                 test = null;
-                var _ret2 = test != null;
-                if (FenriRo.Core.CoreLog.IsOn()) FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(_ret2) + " (line 44)");
-                return _ret2;
+                var matched = test != null;
+                if (FenriRo.Core.CoreLog.IsOn()) FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(matched) + " (line 44)");
+                return matched;
             }
 
             if (!match.Success)
             {
-                var _ret3 = test != null;
-                if (FenriRo.Core.CoreLog.IsOn()) FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(_ret3) + " (line 49)");
-                return _ret3;
+                var matched = test != null;
+                if (FenriRo.Core.CoreLog.IsOn()) FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(matched) + " (line 49)");
+                return matched;
             }
 
             // The title group is lazy, so it ends at the first ": Passed" or ": Failed" that lets
@@ -194,13 +193,13 @@ namespace FenriRo.Features.Diagnostics.Domain
             failed = match.Groups["result"].Value == "Failed";
             // On a match, the reason is "" rather than null when no " - " part follows.
             why = match.Groups["why"].Success ? match.Groups["why"].Value : "";
-            var _ret4 = test != null;
+            var parsed = test != null;
             if (FenriRo.Core.CoreLog.IsOn())
             {
-                FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(_ret4) + " (line 55)");
+                FenriRo.Core.CoreLog.Verbose("TriggerRules.TryLabResult: returns " + FenriRo.Core.CoreLog.Shown(parsed) + " (line 55)");
             }
 
-            return _ret4;
+            return parsed;
         }
 
         /// <summary>True when the line is the lab's reset line from the lab's source.</summary>
@@ -248,12 +247,12 @@ namespace FenriRo.Features.Diagnostics.Domain
             var text = built.ToString().Trim('-');
             // A null, empty or all-punctuation reason such as "!!!" leaves nothing, so "dump" is
             // used and the result is never empty.
-            var _ret = text.Length == 0 ? "dump" : text;
+            var slug = text.Length == 0 ? "dump" : text;
             if (FenriRo.Core.CoreLog.Due("TriggerRules.Slug:88", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("TriggerRules.Slug:88", 2, "TriggerRules.Slug: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 88)");
+                FenriRo.Core.CoreLog.Every("TriggerRules.Slug:88", 2, "TriggerRules.Slug: returns " + FenriRo.Core.CoreLog.Shown(slug) + " (line 88)");
             }
-            return _ret;
+            return slug;
         }
 
         /// <summary>The first line of a value, cut at <paramref name="max" /> with an ellipsis.</summary>
@@ -266,13 +265,13 @@ namespace FenriRo.Features.Diagnostics.Domain
             // The cut keeps max characters and then adds "...", so the result can be three
             // characters longer than max: "abcdefg" with max 5 gives "abcde...". Math.Max keeps a
             // negative max from reaching Substring, which would throw.
-            var _ret2 = first.Length <= max ? first : first.Substring(0, System.Math.Max(0, max)) + "...";
+            var shortened = first.Length <= max ? first : first.Substring(0, System.Math.Max(0, max)) + "...";
             if (FenriRo.Core.CoreLog.IsOn())
             {
-                FenriRo.Core.CoreLog.Verbose("TriggerRules.Short: returns " + FenriRo.Core.CoreLog.Shown(_ret2) + " (line 96)");
+                FenriRo.Core.CoreLog.Verbose("TriggerRules.Short: returns " + FenriRo.Core.CoreLog.Shown(shortened) + " (line 96)");
             }
 
-            return _ret2;
+            return shortened;
         }
     }
 }
@@ -374,15 +373,15 @@ namespace FenriRo.Core
         {
             // A null type answers false instead of reaching ContainsKey, which throws on a null
             // key.
-            var __ret = commandType != null && _handlers.ContainsKey(commandType);
+            var handled = commandType != null && _handlers.ContainsKey(commandType);
             if (FenriRo.Core.CoreLog.Due("CommandDispatcher.Handles", 2) != false)
             {
                 FenriRo.Core.CoreLog.Verbose(string.Format(
-                    "CommandDispatcher.Handles (one in 2 s, D-147): type={0} -> {1}", (object)(commandType != null ? commandType.Name : null) ?? "<none>",
-                    (object)__ret));
+                    "CommandDispatcher.Handles (one in 2 s, D-147): type={0} -> {1}", (commandType != null ? commandType.Name : null) ?? "<none>",
+                    handled));
             }
 
-            return __ret;
+            return handled;
         }
 
         /// <summary>Registers the handler for its command type and returns whether that type is handled afterwards.</summary>
@@ -405,13 +404,13 @@ namespace FenriRo.Core
                 + string.Format(" ({0} command types)", _handlers.Count));
             // This is always true after the store above. It is read through Handles so the result
             // matches what callers later see.
-            var __ret = Handles(typeof(TCommand));
+            var handled = Handles(typeof(TCommand));
             if (FenriRo.Core.CoreLog.On)
             {
-                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Register: returns " + FenriRo.Core.CoreLog.Shown(__ret) + " (line 30)");
+                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Register: returns " + FenriRo.Core.CoreLog.Shown(handled) + " (line 30)");
             }
 
-            return __ret;
+            return handled;
         }
 
         /// <summary>Hands the command to its handler. Every failure comes back as a Failed <see cref="OperationResponse{TResult}" />:
@@ -425,15 +424,15 @@ namespace FenriRo.Core
 
             // A null command never reaches Route, where GetType would throw; it is traced under
             // the name "null".
-            var _ret = command == null
+            var response = command == null
                 ? Done("null", OperationResponse<TResult>.Failed("no command given"))
                 : Route(command);
             if (FenriRo.Core.CoreLog.On)
             {
-                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Dispatch: returns " + FenriRo.Core.CoreLog.Shown(_ret));
+                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Dispatch: returns " + FenriRo.Core.CoreLog.Shown(response));
             }
 
-            return _ret;
+            return response;
         }
 
         private OperationResponse<TResult> Route<TResult>(ICommand<TResult> command)
@@ -446,7 +445,7 @@ namespace FenriRo.Core
             // command type is dispatched as an ICommand of another result type, this cast gives
             // null and the reply says the handler answers another result type.
             var route = entry as System.Func<ICommand<TResult>, OperationResponse<TResult>>;
-            var _ret = entry == null
+            var response = entry == null
                 ? Done(type.Name, OperationResponse<TResult>.Failed("no handler registered for " + type.Name))
                 : route == null
                     ? Done(type.Name, OperationResponse<TResult>.Failed(
@@ -454,10 +453,10 @@ namespace FenriRo.Core
                     : Run(type, route, command);
             if (FenriRo.Core.CoreLog.On)
             {
-                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Route: type=" + type.Name + ", handler=" + ((entry == null) ? "<none>" : "<set>") + ", returns " + FenriRo.Core.CoreLog.Shown(_ret));
+                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Route: type=" + type.Name + ", handler=" + ((entry == null) ? "<none>" : "<set>") + ", returns " + FenriRo.Core.CoreLog.Shown(response));
             }
 
-            return _ret;
+            return response;
         }
 
         private OperationResponse<TResult> Run<TResult>(
@@ -465,30 +464,30 @@ namespace FenriRo.Core
             System.Func<ICommand<TResult>, OperationResponse<TResult>> route,
             ICommand<TResult> command)
         {
-            OperationResponse<TResult> _ret;
+            OperationResponse<TResult> response;
             try
             {
-                _ret = Done(type.Name, route(command));
+                response = Done(type.Name, route(command));
             }
             catch (System.InvalidCastException cast)
             {
                 FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Run: " + cast.GetType().FullName + " in the handler of " + type.Name + ": " + cast.Message + " - answering Failed");
-                _ret = Done(type.Name, OperationResponse<TResult>.Failed(
+                response = Done(type.Name, OperationResponse<TResult>.Failed(
                     "handler of " + type.Name + " got the wrong command type: " + cast.Message));
             }
             catch (System.Exception error)
             {
                 FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Run: " + error.GetType().FullName + " in the handler of " + type.Name + ": " + error.Message + " - answering Failed");
-                _ret = Done(type.Name, OperationResponse<TResult>.Failed(
+                response = Done(type.Name, OperationResponse<TResult>.Failed(
                     "handler of " + type.Name + " threw " + error.GetType().Name + ": " + error.Message));
             }
 
             if (FenriRo.Core.CoreLog.On)
             {
-                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Run: returns " + FenriRo.Core.CoreLog.Shown(_ret));
+                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Run: returns " + FenriRo.Core.CoreLog.Shown(response));
             }
 
-            return _ret;
+            return response;
         }
 
         private OperationResponse<TResult> Done<TResult>(string command, OperationResponse<TResult> response)
@@ -501,13 +500,12 @@ namespace FenriRo.Core
             // Each dispatch path passes through Done exactly once, so the sink gets one result
             // line per dispatch, including a null command.
             Trace(string.Format("CommandDispatcher: {0} -> {1}", command, response));
-            var _ret = response;
             if (FenriRo.Core.CoreLog.On)
             {
-                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Done: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 63)");
+                FenriRo.Core.CoreLog.Verbose("CommandDispatcher.Done: returns " + FenriRo.Core.CoreLog.Shown(response) + " (line 63)");
             }
 
-            return _ret;
+            return response;
         }
 
         private void Trace(string line)
@@ -533,7 +531,7 @@ namespace FenriRo.Core
         /// This set ignores case to match the duplicate check in Add. An id that differs only in
         /// case can neither register twice nor hold two running states.
         /// </summary>
-        private readonly System.Collections.Generic.HashSet<string> _running = new System.Collections.Generic.HashSet<string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        private readonly System.Collections.Generic.HashSet<string> _running = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         private readonly System.Action<string> _trace;
 
         /// <summary>A registry with no trace sink: switches and failures then go to the core trace only.</summary>
@@ -566,15 +564,15 @@ namespace FenriRo.Core
         public bool IsRunning(string id)
         {
             // A null id answers false instead of being looked up.
-            var __ret = id != null && _running.Contains(id);
+            var running = id != null && _running.Contains(id);
             if (FenriRo.Core.CoreLog.Due("FeatureRegistry.IsRunning", 2) != false)
             {
                 FenriRo.Core.CoreLog.Verbose(string.Format(
                     "FeatureRegistry.IsRunning (one in 2 s, D-147): id={0} -> {1}", id ?? "<none>",
-                    __ret));
+                    running));
             }
 
-            return __ret;
+            return running;
         }
 
         /// <summary>The outcome of switching one feature.</summary>
@@ -597,28 +595,28 @@ namespace FenriRo.Core
                 FenriRo.Core.CoreLog.Every("FeatureRegistry.Add", 2, "FeatureRegistry.Add(feature=" + FenriRo.Core.CoreLog.Shown(feature) + ")");
             }
 
-            OperationResponse<int> _ret;
-            OperationResponse<int> _ret3;
+            OperationResponse<int> noFeature;
+            OperationResponse<int> duplicate;
             if (feature == null)
             {
-                _ret = OperationResponse<int>.Rejected("null feature");
+                noFeature = OperationResponse<int>.Rejected("null feature");
                 if (FenriRo.Core.CoreLog.Due("FeatureRegistry.Add:31", 2) != false)
                 {
-                    FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:31", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 31)");
+                    FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:31", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(noFeature) + " (line 31)");
                 }
-                return _ret;
+                return noFeature;
             }
 
-            OperationResponse<int> _ret2;
+            OperationResponse<int> noId;
             // An empty id is refused because the running set is keyed by id.
             if (string.IsNullOrEmpty(feature.Id))
             {
-                _ret2 = OperationResponse<int>.Rejected("feature without an id");
+                noId = OperationResponse<int>.Rejected("feature without an id");
                 if (FenriRo.Core.CoreLog.Due("FeatureRegistry.Add:32", 2) != false)
                 {
-                    FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:32", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(_ret2) + " (line 32)");
+                    FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:32", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(noId) + " (line 32)");
                 }
-                return _ret2;
+                return noId;
             }
 
             foreach (var existing in _features)
@@ -627,12 +625,12 @@ namespace FenriRo.Core
                 // case, the same as the running set.
                 if (string.Equals(existing.Id, feature.Id, System.StringComparison.OrdinalIgnoreCase))
                 {
-                    _ret3 = OperationResponse<int>.Rejected("duplicate feature id '" + feature.Id + "'");
+                    duplicate = OperationResponse<int>.Rejected("duplicate feature id '" + feature.Id + "'");
                     if (FenriRo.Core.CoreLog.Due("FeatureRegistry.Add:34", 2) != false)
                     {
-                        FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:34", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(_ret3) + " (line 34)");
+                        FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:34", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(duplicate) + " (line 34)");
                     }
-                    return _ret3;
+                    return duplicate;
                 }
             }
 
@@ -641,13 +639,13 @@ namespace FenriRo.Core
                 "FeatureRegistry: added '{0}' ({1} features)", feature.Id, _features.Count));
             // The reply carries the new number of registered features, for example 3 after the
             // third successful add.
-            var _ret4 = OperationResponse<int>.Success(_features.Count);
+            var added = OperationResponse<int>.Success(_features.Count);
             if (FenriRo.Core.CoreLog.Due("FeatureRegistry.Add:37", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:37", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(_ret4) + " (line 37)");
+                FenriRo.Core.CoreLog.Every("FeatureRegistry.Add:37", 2, "FeatureRegistry.Add: returns " + FenriRo.Core.CoreLog.Shown(added) + " (line 37)");
             }
 
-            return _ret4;
+            return added;
         }
 
         /// <summary>Switches every feature to where its gate stands right now; features already at that state are left alone.
@@ -675,15 +673,15 @@ namespace FenriRo.Core
                 : string.Format("{0} feature(s) switched", changed);
             // When any feature refuses, the reply is Failed and carries only the refused ids. How
             // many others switched in the same pass is not reported.
-            var _ret = failedIds == null
+            var response = failedIds == null
                 ? OperationResponse<int>.Success(changed, summary)
                 : OperationResponse<int>.Failed("could not switch: " + failedIds);
             if (FenriRo.Core.CoreLog.Due("FeatureRegistry.Refresh:returns", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("FeatureRegistry.Refresh:returns", 2, "FeatureRegistry.Refresh: returns " + FenriRo.Core.CoreLog.Shown(_ret));
+                FenriRo.Core.CoreLog.Every("FeatureRegistry.Refresh:returns", 2, "FeatureRegistry.Refresh: returns " + FenriRo.Core.CoreLog.Shown(response));
             }
 
-            return _ret;
+            return response;
         }
 
         /// <summary>Switches one feature when its gate differs from its running state. A failed switch leaves the running state as
@@ -695,17 +693,17 @@ namespace FenriRo.Core
             var want = SafeGate(f);
             // The running state is the registry's own record, not something asked of the feature.
             // It changes only after Start or Stop reports it finished.
-            var is_ = _running.Contains(f.Id);
-            Switched __ret;
+            var running = _running.Contains(f.Id);
+            Switched switched;
             // Start and Stop are called only on a transition. A feature whose gate matches its
             // recorded state is not called at all.
-            if (want == is_)
+            if (want == running)
             {
-                __ret = Switched.None;
+                switched = Switched.None;
             }
             else if (!Run(f, want))
             {
-                __ret = Switched.Failed;
+                switched = Switched.Failed;
             }
             else
             {
@@ -715,18 +713,18 @@ namespace FenriRo.Core
                     _running.Remove(f.Id);
 
                 Trace("FeatureRegistry: '" + f.Id + "' " + (want ? "started" : "stopped"));
-                __ret = Switched.Changed;
+                switched = Switched.Changed;
             }
 
             if (FenriRo.Core.CoreLog.Due("FeatureRegistry.SwitchIfChanged", 2) != false)
             {
                 FenriRo.Core.CoreLog.Verbose(
                     string.Format("FeatureRegistry.SwitchIfChanged (one in 2 s, D-147): id={0}, want={1}, running={2} ", f.Id, want,
-                        is_) +
-                    string.Format("-> {0}", __ret));
+                        running) +
+                    string.Format("-> {0}", switched));
             }
 
-            return __ret;
+            return switched;
         }
 
         /// <summary>Stops every feature that is running and removes it from the running set. Features already stopped are untouched;
@@ -761,23 +759,23 @@ namespace FenriRo.Core
             // did stop.
             if (failedIds != null)
             {
-                var _ret = OperationResponse<int>.Failed("could not stop: " + failedIds);
+                var response = OperationResponse<int>.Failed("could not stop: " + failedIds);
                 if (FenriRo.Core.CoreLog.On)
                 {
-                    FenriRo.Core.CoreLog.Verbose("FeatureRegistry.StopAll: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 75)");
+                    FenriRo.Core.CoreLog.Verbose("FeatureRegistry.StopAll: returns " + FenriRo.Core.CoreLog.Shown(response) + " (line 75)");
                 }
 
-                return _ret;
+                return response;
             }
 
             {
-                var _ret2 = OperationResponse<int>.Success(stopped);
+                var response = OperationResponse<int>.Success(stopped);
                 if (FenriRo.Core.CoreLog.On)
                 {
-                    FenriRo.Core.CoreLog.Verbose("FeatureRegistry.StopAll: returns " + FenriRo.Core.CoreLog.Shown(_ret2) + " (line 76)");
+                    FenriRo.Core.CoreLog.Verbose("FeatureRegistry.StopAll: returns " + FenriRo.Core.CoreLog.Shown(response) + " (line 76)");
                 }
 
-                return _ret2;
+                return response;
             }
         }
 
@@ -789,23 +787,22 @@ namespace FenriRo.Core
                 FenriRo.Core.CoreLog.Every("FeatureRegistry.SafeGate", 2, "FeatureRegistry.SafeGate(f=" + FenriRo.Core.CoreLog.Shown(f) + ")");
             }
 
-            bool _ret2;
+            bool enabled;
             try
             {
-                _ret2 = f.IsEnabled();
+                enabled = f.IsEnabled();
             }
             catch (System.Exception error)
             {
                 Trace("FeatureRegistry: gate of '" + f.Id + "' threw " + error.GetType().Name + ": " + error.Message + " - treated as off");
-                _ret2 = false;
+                enabled = false;
             }
-            var _ret = _ret2;
             if (FenriRo.Core.CoreLog.Due("FeatureRegistry.SafeGate:89", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("FeatureRegistry.SafeGate:89", 2, "FeatureRegistry.SafeGate: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 89)");
+                FenriRo.Core.CoreLog.Every("FeatureRegistry.SafeGate:89", 2, "FeatureRegistry.SafeGate: returns " + FenriRo.Core.CoreLog.Shown(enabled) + " (line 89)");
             }
 
-            return _ret;
+            return enabled;
         }
 
         /// <summary>Calls Start or Stop, treating a throw - and a call that did not finish - as not applied, and tracing both.</summary>
@@ -816,28 +813,27 @@ namespace FenriRo.Core
                 FenriRo.Core.CoreLog.Every("FeatureRegistry.Run", 2, "FeatureRegistry.Run(f=" + FenriRo.Core.CoreLog.Shown(f) + ", start=" + FenriRo.Core.CoreLog.Shown(start) + ")");
             }
 
-            bool _ret2;
+            bool finished;
             try
             {
-                _ret2 = start ? f.Start() : f.Stop();
+                finished = start ? f.Start() : f.Stop();
                 // False from Start or Stop means the call did not finish. Here only the trace
                 // records it; the caller leaves the running set untouched.
-                if (!_ret2) Trace("FeatureRegistry: '" + f.Id + "' " + (start ? "Start" : "Stop") + " did not finish");
+                if (!finished) Trace("FeatureRegistry: '" + f.Id + "' " + (start ? "Start" : "Stop") + " did not finish");
             }
             catch (System.Exception error)
             {
                 Trace("FeatureRegistry: '" + f.Id + "' " + (start ? "Start" : "Stop") + " threw " + error.GetType().Name + ": " + error.Message);
                 // A throw counts the same as Start or Stop returning false, so the switch is not
                 // recorded and is tried again later.
-                _ret2 = ThrownMeansFinished;
+                finished = ThrownMeansFinished;
             }
-            var _ret = _ret2;
             if (FenriRo.Core.CoreLog.Due("FeatureRegistry.Run:106", 2) != false)
             {
-                FenriRo.Core.CoreLog.Every("FeatureRegistry.Run:106", 2, "FeatureRegistry.Run: returns " + FenriRo.Core.CoreLog.Shown(_ret) + " (line 106)");
+                FenriRo.Core.CoreLog.Every("FeatureRegistry.Run:106", 2, "FeatureRegistry.Run: returns " + FenriRo.Core.CoreLog.Shown(finished) + " (line 106)");
             }
 
-            return _ret;
+            return finished;
         }
 
         private void Trace(string line)
@@ -854,15 +850,15 @@ namespace FenriRo.Core
         /// <summary>Whether gate is ON: the mod switch and the feature's own switch must both be ON.</summary>
         public static bool IsOn(bool enableMod, bool own)
         {
-            var __ret = enableMod & own;
+            var isOn = enableMod & own;
             if (FenriRo.Core.CoreLog.On)
             {
                 FenriRo.Core.CoreLog.Verbose(
                     string.Format("FeatureRules.IsOn: enableMod={0}, own={1} -> {2}", enableMod, own,
-                        __ret));
+                        isOn));
             }
 
-            return __ret;
+            return isOn;
         }
     }
 
@@ -913,59 +909,59 @@ namespace FenriRo.Core
         {
             // Names are compared with case, so two values with one id and names that differ only
             // in case are different players.
-            var __ret = (Id, Name).Equals((other.Id, other.Name));
+            var equal = (Id, Name).Equals((other.Id, other.Name));
             if (FenriRo.Core.CoreLog.Due("PlayerId.Equals", 2) != false)
             {
-                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.Equals (one in 2 s, D-147): returns {0}", __ret));
+                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.Equals (one in 2 s, D-147): returns {0}", equal));
             }
 
-            return __ret;
+            return equal;
         }
 
         public override bool Equals(object? obj)
         {
-            var __ret = obj is PlayerId other && Equals(other);
+            var equal = obj is PlayerId other && Equals(other);
             if (FenriRo.Core.CoreLog.Due("PlayerId.Equals(object)", 2) != false)
             {
-                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.Equals(object) (one in 2 s, D-147): returns {0}", __ret));
+                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.Equals(object) (one in 2 s, D-147): returns {0}", equal));
             }
 
-            return __ret;
+            return equal;
         }
 
         public override int GetHashCode()
         {
             // The hash is built from the same id-and-name pair as Equals, so equal values hash
             // alike.
-            var __ret = (Id, Name).GetHashCode();
+            var hash = (Id, Name).GetHashCode();
             if (FenriRo.Core.CoreLog.Due("PlayerId.GetHashCode", 2) != false)
             {
-                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.GetHashCode (one in 2 s, D-147): returns {0}", __ret));
+                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.GetHashCode (one in 2 s, D-147): returns {0}", hash));
             }
 
-            return __ret;
+            return hash;
         }
 
         public static bool operator ==(PlayerId left, PlayerId right)
         {
-            var __ret = left.Equals(right);
+            var equal = left.Equals(right);
             if (FenriRo.Core.CoreLog.Due("PlayerId.operator==", 2) != false)
             {
-                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.operator== (one in 2 s, D-147): returns {0}", __ret));
+                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.operator== (one in 2 s, D-147): returns {0}", equal));
             }
 
-            return __ret;
+            return equal;
         }
 
         public static bool operator !=(PlayerId left, PlayerId right)
         {
-            var __ret = !left.Equals(right);
+            var different = !left.Equals(right);
             if (FenriRo.Core.CoreLog.Due("PlayerId.operator!=", 2) != false)
             {
-                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.operator!= (one in 2 s, D-147): returns {0}", __ret));
+                FenriRo.Core.CoreLog.Verbose(string.Format("PlayerId.operator!= (one in 2 s, D-147): returns {0}", different));
             }
 
-            return __ret;
+            return different;
         }
     }
 }

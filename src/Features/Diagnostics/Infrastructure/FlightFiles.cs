@@ -20,9 +20,8 @@ namespace FenriRo.Features.Diagnostics.Infrastructure {
 			// sure it is there.
 			string dir = Path.Combine(ModCache.Dir(CacheOwner), Folder);
 			Directory.CreateDirectory(dir);
-			string __result = dir;
-			if (CoreLog.Due("FlightFiles.Dir:27", 2d)) ModLog.Every("FlightFiles.Dir:27", 2d, "FlightFiles.Dir: returns " + CoreLog.Shown(__result) + " (line 27)");
-			return __result;
+			if (CoreLog.Due("FlightFiles.Dir:27", 2d)) ModLog.Every("FlightFiles.Dir:27", 2d, "FlightFiles.Dir: returns " + CoreLog.Shown(dir) + " (line 27)");
+			return dir;
 		}
 
 		// returns the path of the written file, or null if it could not be written
@@ -43,9 +42,9 @@ namespace FenriRo.Features.Diagnostics.Infrastructure {
 				ModLog.Warn("FlightRecorder: no permission to write " + path + ": " + ex.Message);
 				return null;
 			}
-			string __result = File.Exists(path) ? path : null;
-			if (CoreLog.Due("FlightFiles.Write:50", 2d)) ModLog.Every("FlightFiles.Write:50", 2d, "FlightFiles.Write: returns " + CoreLog.Shown(__result) + " (line 50)");
-			return __result;
+			string written = File.Exists(path) ? path : null;
+			if (CoreLog.Due("FlightFiles.Write:50", 2d)) ModLog.Every("FlightFiles.Write:50", 2d, "FlightFiles.Write: returns " + CoreLog.Shown(written) + " (line 50)");
+			return written;
 		}
 
 		// removes dumps older than keepDays, or beyond the newest keepMax
@@ -73,9 +72,8 @@ namespace FenriRo.Features.Diagnostics.Infrastructure {
 			} catch (UnauthorizedAccessException ex) {
 				ModLog.Warn("FlightRecorder: no permission to remove old dumps: " + ex.Message);
 			}
-			int __result = removed;
-			if (CoreLog.Due("FlightFiles.Prune:82", 2d)) ModLog.Every("FlightFiles.Prune:82", 2d, "FlightFiles.Prune: returns " + CoreLog.Shown(__result) + " (line 82)");
-			return __result;
+			if (CoreLog.Due("FlightFiles.Prune:82", 2d)) ModLog.Every("FlightFiles.Prune:82", 2d, "FlightFiles.Prune: returns " + CoreLog.Shown(removed) + " (line 82)");
+			return removed;
 		}
 	}
 }

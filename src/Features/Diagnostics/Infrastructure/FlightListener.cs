@@ -44,12 +44,12 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             // path below, even when they are neither a result nor a reset.
             if (source == "DrakesTestLab")
             {
-                string kind;
-                bool verified;
-                string summary;
-                if (TriggerRules.TryLabResult(source, text, out kind, out verified, out summary))
+                string test;
+                bool failed;
+                string why;
+                if (TriggerRules.TryLabResult(source, text, out test, out failed, out why))
                 {
-                    FlightHost.LabResult(kind, verified, summary);
+                    FlightHost.LabResult(test, failed, why);
                 }
                 else if (TriggerRules.IsLabReset(source, text))
                 {

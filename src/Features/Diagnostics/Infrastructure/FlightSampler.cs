@@ -36,9 +36,9 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             sb.Append(" | player ").Append(player != null ? Pos(player.transform.position) : "none");
 
             sb.Append(" | tracked ").Append(tracked);
-            string r1 = sb.ToString();
-            if (CoreLog.Due("FlightSampler.Environment:37", 2.0)) ModLog.Every("FlightSampler.Environment:37", 2.0, "FlightSampler.Environment: returns " + CoreLog.Shown(r1) + " (line 37)");
-            return r1;
+            string line = sb.ToString();
+            if (CoreLog.Due("FlightSampler.Environment:37", 2.0)) ModLog.Every("FlightSampler.Environment:37", 2.0, "FlightSampler.Environment: returns " + CoreLog.Shown(line) + " (line 37)");
+            return line;
         }
 
         // The game's synced simulation distances, near and total, with a
@@ -57,10 +57,10 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             SimulationDistance d = net.GetSyncedSimulationDistance();
             // Reads e.g. "near X total Y classic"; the " classic" tail appears only when IsClassic
             // is set.
-            string r1 = string.Format("near {0} ", d.NearSimulationDistance)
+            string distances = string.Format("near {0} ", d.NearSimulationDistance)
                 + string.Format("total {0}{1}", d.TotalSimulationDistance, d.IsClassic ? " classic" : "");
-            if (CoreLog.Due("FlightSampler.Simulation:50", 2.0)) ModLog.Every("FlightSampler.Simulation:50", 2.0, "FlightSampler.Simulation: returns " + CoreLog.Shown(r1) + " (line 50)");
-            return r1;
+            if (CoreLog.Due("FlightSampler.Simulation:50", 2.0)) ModLog.Every("FlightSampler.Simulation:50", 2.0, "FlightSampler.Simulation: returns " + CoreLog.Shown(distances) + " (line 50)");
+            return distances;
         }
 
         // What an ACTIVE object is doing, which an unloaded one cannot tell:
@@ -84,7 +84,7 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
                 Character target = TargetOf(ai);
                 // Sep adds ", " only after earlier text, so the row never starts with a comma when
                 // there is no character.
-                Sep(sb).Append("target ").Append(target != null ? (string)target.name : "none");
+                Sep(sb).Append("target ").Append(target != null ? target.name : "none");
                 if (ai.IsAlerted()) sb.Append(", alerted");
             }
 
@@ -92,12 +92,12 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             {
                 // "me" when this client owns the object, otherwise the owner id in invariant
                 // digits.
-                Sep(sb).Append("owner ").Append(view.IsOwner() ? (string)"me" : view.GetZDO().GetOwner().ToString(CultureInfo.InvariantCulture));
+                Sep(sb).Append("owner ").Append(view.IsOwner() ? "me" : view.GetZDO().GetOwner().ToString(CultureInfo.InvariantCulture));
             }
 
-            string r1 = AppendWhere(sb, position).ToString();
-            if (CoreLog.Due("FlightSampler.Facts:83", 2.0)) ModLog.Every("FlightSampler.Facts:83", 2.0, "FlightSampler.Facts: returns " + CoreLog.Shown(r1) + " (line 83)");
-            return r1;
+            string facts = AppendWhere(sb, position).ToString();
+            if (CoreLog.Due("FlightSampler.Facts:83", 2.0)) ModLog.Every("FlightSampler.Facts:83", 2.0, "FlightSampler.Facts: returns " + CoreLog.Shown(facts) + " (line 83)");
+            return facts;
         }
 
         // An object the game holds nowhere, known only by its saved data.
@@ -106,10 +106,10 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
             if (CoreLog.Due("FlightSampler.UnloadedFacts", 2.0)) ModLog.Every("FlightSampler.UnloadedFacts", 2.0, "FlightSampler.UnloadedFacts(zdo=" + CoreLog.Shown(zdo) + ", position=" + CoreLog.Shown(position) + ")");
             StringBuilder sb = new StringBuilder("NOT LOADED (saved data only)");
             // An owner of 0 is written as "nobody" rather than as a number.
-            sb.Append(", owner ").Append(zdo.GetOwner() != 0L ? (string)zdo.GetOwner().ToString(CultureInfo.InvariantCulture) : "nobody");
-            string r1 = AppendWhere(sb, position).ToString();
-            if (CoreLog.Due("FlightSampler.UnloadedFacts:92", 2.0)) ModLog.Every("FlightSampler.UnloadedFacts:92", 2.0, "FlightSampler.UnloadedFacts: returns " + CoreLog.Shown(r1) + " (line 92)");
-            return r1;
+            sb.Append(", owner ").Append(zdo.GetOwner() != 0L ? zdo.GetOwner().ToString(CultureInfo.InvariantCulture) : "nobody");
+            string facts = AppendWhere(sb, position).ToString();
+            if (CoreLog.Due("FlightSampler.UnloadedFacts:92", 2.0)) ModLog.Every("FlightSampler.UnloadedFacts:92", 2.0, "FlightSampler.UnloadedFacts: returns " + CoreLog.Shown(facts) + " (line 92)");
+            return facts;
         }
 
         // Where, as the player would find it: whether the game is even holding the
@@ -134,9 +134,8 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
                     .ToString("0", CultureInfo.InvariantCulture)).Append(' ').Append("m from the player");
             }
 
-            StringBuilder r1 = sb;
-            if (CoreLog.Due("FlightSampler.AppendWhere:109", 2.0)) ModLog.Every("FlightSampler.AppendWhere:109", 2.0, "FlightSampler.AppendWhere: returns " + CoreLog.Shown(r1) + " (line 109)");
-            return r1;
+            if (CoreLog.Due("FlightSampler.AppendWhere:109", 2.0)) ModLog.Every("FlightSampler.AppendWhere:109", 2.0, "FlightSampler.AppendWhere: returns " + CoreLog.Shown(sb) + " (line 109)");
+            return sb;
         }
 
         private static StringBuilder Sep(StringBuilder sb)
@@ -170,21 +169,21 @@ namespace FenriRo.Features.Diagnostics.Infrastructure
                 string text = facts();
                 // The " | " prefix lets the result be appended straight onto a sampler row; null
                 // or empty text adds nothing.
-                string r1 = string.IsNullOrEmpty(text) ? "" : " | " + text;
-                if (CoreLog.Due("FlightSampler.ModFacts:129", 2.0)) ModLog.Every("FlightSampler.ModFacts:129", 2.0, "FlightSampler.ModFacts: returns " + CoreLog.Shown(r1) + " (line 129)");
-                return r1;
+                string suffix = string.IsNullOrEmpty(text) ? "" : " | " + text;
+                if (CoreLog.Due("FlightSampler.ModFacts:129", 2.0)) ModLog.Every("FlightSampler.ModFacts:129", 2.0, "FlightSampler.ModFacts: returns " + CoreLog.Shown(suffix) + " (line 129)");
+                return suffix;
             }
             catch (NullReferenceException e)
             {
-                string r2 = " | (the mod's facts failed: " + e.Message + ")";
-                if (CoreLog.Due("FlightSampler.ModFacts:133", 2.0)) ModLog.Every("FlightSampler.ModFacts:133", 2.0, "FlightSampler.ModFacts: returns " + CoreLog.Shown(r2) + " (line 133)");
-                return r2;
+                string suffix = " | (the mod's facts failed: " + e.Message + ")";
+                if (CoreLog.Due("FlightSampler.ModFacts:133", 2.0)) ModLog.Every("FlightSampler.ModFacts:133", 2.0, "FlightSampler.ModFacts: returns " + CoreLog.Shown(suffix) + " (line 133)");
+                return suffix;
             }
             catch (Exception e)
             {
-                string r3 = " | (the mod's facts failed: " + e.GetType().Name + ": " + e.Message + ")";
-                if (CoreLog.Due("FlightSampler.ModFacts:137", 2.0)) ModLog.Every("FlightSampler.ModFacts:137", 2.0, "FlightSampler.ModFacts: returns " + CoreLog.Shown(r3) + " (line 137)");
-                return r3;
+                string suffix = " | (the mod's facts failed: " + e.GetType().Name + ": " + e.Message + ")";
+                if (CoreLog.Due("FlightSampler.ModFacts:137", 2.0)) ModLog.Every("FlightSampler.ModFacts:137", 2.0, "FlightSampler.ModFacts: returns " + CoreLog.Shown(suffix) + " (line 137)");
+                return suffix;
             }
         }
 
