@@ -26,7 +26,7 @@ namespace FenriRo.Features.Hub.Contracts {
     // separator, or the whole key. Null/empty comes back unchanged.
     internal static string NameOf(string section) {
       if (CoreLog.Due($"Group.NameOf", 2)) ModLog.Every($"Group.NameOf", 2, $"Group.NameOf(section={CoreLog.Shown(section)})");
-      if (string.IsNullOrEmpty(section)) { var result___ = section; if (CoreLog.Due("Group.NameOf:30", 2)) ModLog.Every("Group.NameOf:30", 2, $"Group.NameOf: returns {CoreLog.Shown(result___)} (line 30)"); return result___; }
+      if (string.IsNullOrEmpty(section)) { if (CoreLog.Due("Group.NameOf:30", 2)) ModLog.Every("Group.NameOf:30", 2, $"Group.NameOf: returns {CoreLog.Shown(section)} (line 30)"); return section; }
       int at = section.IndexOf(Separator, StringComparison.Ordinal);
       // at > 0 keeps a key that starts with the separator whole. Example: "Audio - Music" gives
       // "Audio"; " - Music" stays as it is.
@@ -41,7 +41,7 @@ namespace FenriRo.Features.Hub.Contracts {
       if (CoreLog.Due($"Group.Of", 2)) ModLog.Every($"Group.Of", 2, $"Group.Of(sections={CoreLog.Shown(sections)})");
       List<Group> groups = new List<Group>();
       if (sections == null)
-        { var result___ = groups; if (CoreLog.Due("Group.Of:43", 2)) ModLog.Every("Group.Of:43", 2, $"Group.Of: returns {CoreLog.Shown(result___)} (line 43)"); return result___; }
+        { if (CoreLog.Due("Group.Of:43", 2)) ModLog.Every("Group.Of:43", 2, $"Group.Of: returns {CoreLog.Shown(groups)} (line 43)"); return groups; }
       foreach (string section in sections) {
         // Blank section keys get no column.
         if (string.IsNullOrEmpty(section)) continue;
@@ -62,7 +62,7 @@ namespace FenriRo.Features.Hub.Contracts {
       // never used, because Move finds nothing.
       Move(groups, First, 0);
       Move(groups, Last, groups.Count - 1);
-      { var result___ = groups; if (CoreLog.Due("Group.Of:55", 2)) ModLog.Every("Group.Of:55", 2, $"Group.Of: returns {CoreLog.Shown(result___)} (line 55)"); return result___; }
+      { if (CoreLog.Due("Group.Of:55", 2)) ModLog.Every("Group.Of:55", 2, $"Group.Of: returns {CoreLog.Shown(groups)} (line 55)"); return groups; }
     }
 
     // The sections still listed on their own: every one the predicate
@@ -73,13 +73,13 @@ namespace FenriRo.Features.Hub.Contracts {
       if (CoreLog.On) ModLog.Verbose($"Group.Shown(sections={CoreLog.Shown(sections)}, replaced={CoreLog.Shown(replaced)})");
       List<string> shown = new List<string>();
       if (sections == null)
-        { var result___ = shown; if (CoreLog.On) ModLog.Verbose($"Group.Shown: returns {CoreLog.Shown(result___)} (line 66)"); return result___; }
+        { if (CoreLog.On) ModLog.Verbose($"Group.Shown: returns {CoreLog.Shown(shown)} (line 66)"); return shown; }
       // Unlike Of, null or empty keys are passed through.
       foreach (string section in sections) {
         if (replaced == null || !replaced(section))
           shown.Add(section);
       }
-      { var result___ = shown; if (CoreLog.On) ModLog.Verbose($"Group.Shown: returns {CoreLog.Shown(result___)} (line 69)"); return result___; }
+      { if (CoreLog.On) ModLog.Verbose($"Group.Shown: returns {CoreLog.Shown(shown)} (line 69)"); return shown; }
     }
 
     // Reposition a named group to an index (clamped); the others keep

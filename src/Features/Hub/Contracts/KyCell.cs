@@ -69,7 +69,7 @@ namespace FenriRo.Features.Hub.Contracts {
       ConfirmText = question ?? "";
       YesText = yes ?? "";
       NoText = no ?? "";
-      KyCell result___ = this; if (CoreLog.On) ModLog.Verbose($"KyCell.Confirm: returns {CoreLog.Shown(result___)} (line 245)"); return result___;
+      KyCell result = this; if (CoreLog.On) ModLog.Verbose($"KyCell.Confirm: returns {CoreLog.Shown(result)} (line 245)"); return result;
     }
   }
 }

@@ -77,7 +77,7 @@ namespace FenriRo.Features.Hub.Contracts
             bool result = SetGroupPanel(modGuid, group, build, replaces, false);
             if (global::FenriRo.Core.CoreLog.On)
             {
-                ModLog.Verbose("GroupPanel.SetGroupPanel: returns " + global::FenriRo.Core.CoreLog.Shown((object)result) + " (line 108)");
+                ModLog.Verbose("GroupPanel.SetGroupPanel: returns " + global::FenriRo.Core.CoreLog.Shown(result) + " (line 108)");
             }
             return result;
         }
@@ -170,7 +170,7 @@ namespace FenriRo.Features.Hub.Contracts
             bool result = !string.IsNullOrEmpty(modGuid) && !string.IsNullOrEmpty(id) && Model.HasTab(modGuid, id);
             if (global::FenriRo.Core.CoreLog.On)
             {
-                ModLog.Verbose("GroupPanel.HasTab: returns " + global::FenriRo.Core.CoreLog.Shown((object)result) + " (line 172)");
+                ModLog.Verbose("GroupPanel.HasTab: returns " + global::FenriRo.Core.CoreLog.Shown(result) + " (line 172)");
             }
             return result;
         }

@@ -31,12 +31,11 @@ namespace FenriRo.Features.Hub.Contracts
             }
             KySection section = new KySection(title);
             _sections.Add(section);
-            var result = section;
             if (global::FenriRo.Core.CoreLog.On)
             {
-                ModLog.Verbose("KyPage.Section: returns " + global::FenriRo.Core.CoreLog.Shown(result) + " (line 34)");
+                ModLog.Verbose("KyPage.Section: returns " + global::FenriRo.Core.CoreLog.Shown(section) + " (line 34)");
             }
-            return result;
+            return section;
         }
     }
 }

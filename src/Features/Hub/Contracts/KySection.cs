@@ -141,7 +141,7 @@ namespace FenriRo.Features.Hub.Contracts
         {
             if (global::FenriRo.Core.CoreLog.Due("KySection.Toggle", 2d))
             {
-                ModLog.Every("KySection.Toggle", 2d, "KySection.Toggle(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", on=" + global::FenriRo.Core.CoreLog.Shown((object)on) + ", changed=" + global::FenriRo.Core.CoreLog.Shown(changed) + ")");
+                ModLog.Every("KySection.Toggle", 2d, "KySection.Toggle(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", on=" + global::FenriRo.Core.CoreLog.Shown(on) + ", changed=" + global::FenriRo.Core.CoreLog.Shown(changed) + ")");
             }
             _rows.Add(new KyToggleRow(label, on, changed));
             var result = this;
@@ -160,7 +160,7 @@ namespace FenriRo.Features.Hub.Contracts
         {
             if (global::FenriRo.Core.CoreLog.Due("KySection.Slider", 2d))
             {
-                ModLog.Every("KySection.Slider", 2d, "KySection.Slider(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", min=" + global::FenriRo.Core.CoreLog.Shown((object)min) + ", max=" + global::FenriRo.Core.CoreLog.Shown((object)max) + ", value=" + global::FenriRo.Core.CoreLog.Shown((object)value) + ", format=" + global::FenriRo.Core.CoreLog.Shown(format) + ", changed=" + global::FenriRo.Core.CoreLog.Shown(changed) + ")");
+                ModLog.Every("KySection.Slider", 2d, "KySection.Slider(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", min=" + global::FenriRo.Core.CoreLog.Shown(min) + ", max=" + global::FenriRo.Core.CoreLog.Shown(max) + ", value=" + global::FenriRo.Core.CoreLog.Shown(value) + ", format=" + global::FenriRo.Core.CoreLog.Shown(format) + ", changed=" + global::FenriRo.Core.CoreLog.Shown(changed) + ")");
             }
             _rows.Add(new KySliderRow(label, min, max, value, format, changed));
             var result = this;
@@ -178,7 +178,7 @@ namespace FenriRo.Features.Hub.Contracts
         {
             if (global::FenriRo.Core.CoreLog.On)
             {
-                ModLog.Verbose("KySection.TextBox(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", value=" + global::FenriRo.Core.CoreLog.Shown(value) + ", maxLength=" + global::FenriRo.Core.CoreLog.Shown((object)maxLength) + ", changed=" + global::FenriRo.Core.CoreLog.Shown(changed) + ")");
+                ModLog.Verbose("KySection.TextBox(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", value=" + global::FenriRo.Core.CoreLog.Shown(value) + ", maxLength=" + global::FenriRo.Core.CoreLog.Shown(maxLength) + ", changed=" + global::FenriRo.Core.CoreLog.Shown(changed) + ")");
             }
             _rows.Add(new KyTextRow(label, value, maxLength, changed));
             var result = this;

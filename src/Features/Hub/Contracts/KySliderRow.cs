@@ -9,7 +9,7 @@ namespace FenriRo.Features.Hub.Contracts
         {
             if (global::FenriRo.Core.CoreLog.Due("KySliderRow.KySliderRow", 2d))
             {
-                ModLog.Every("KySliderRow.KySliderRow", 2d, "KySliderRow.KySliderRow(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", min=" + global::FenriRo.Core.CoreLog.Shown((object)min) + ", max=" + global::FenriRo.Core.CoreLog.Shown((object)max) + ", value=" + global::FenriRo.Core.CoreLog.Shown((object)value) + ", format=" + global::FenriRo.Core.CoreLog.Shown(format) + ")");
+                ModLog.Every("KySliderRow.KySliderRow", 2d, "KySliderRow.KySliderRow(label=" + global::FenriRo.Core.CoreLog.Shown(label) + ", min=" + global::FenriRo.Core.CoreLog.Shown(min) + ", max=" + global::FenriRo.Core.CoreLog.Shown(max) + ", value=" + global::FenriRo.Core.CoreLog.Shown(value) + ", format=" + global::FenriRo.Core.CoreLog.Shown(format) + ")");
             }
             Min = min;
             // A max below min collapses the range, e.g. min 5 and max 1 give 5 to 5. The value is

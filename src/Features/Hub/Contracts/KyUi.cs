@@ -77,7 +77,7 @@ namespace FenriRo.Features.Hub.Contracts
             bool result = key != null && KyWindows.Stack.IsOpen(key);
             if (global::FenriRo.Core.CoreLog.Due("KyUi.IsOpen:59", 2d))
             {
-                ModLog.Every("KyUi.IsOpen:59", 2d, "KyUi.IsOpen: returns " + global::FenriRo.Core.CoreLog.Shown((object)result) + " (line 59)");
+                ModLog.Every("KyUi.IsOpen:59", 2d, "KyUi.IsOpen: returns " + global::FenriRo.Core.CoreLog.Shown(result) + " (line 59)");
             }
             return result;
         }

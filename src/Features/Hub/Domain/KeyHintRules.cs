@@ -23,9 +23,9 @@ namespace FenriRo.Features.Hub.Domain
             // the check is ordinal and case-sensitive, so "joyB" becomes "JoyjoyB".
             string joy = source.StartsWith(JoyPrefix, StringComparison.Ordinal) ? source : JoyPrefix + source;
             // the empty test is on source, so blank input gives null, not a bare "Joy".
-            string __result = source.Length == 0 ? null : joy;
-            if (CoreLog.IsOn()) CoreLog.Verbose(nameof(KeyHintRules) + ".PadBinding: returns " + CoreLog.Shown(__result));
-            return __result;
+            string binding = source.Length == 0 ? null : joy;
+            if (CoreLog.IsOn()) CoreLog.Verbose(nameof(KeyHintRules) + ".PadBinding: returns " + CoreLog.Shown(binding));
+            return binding;
         }
 
         // The pad key-hint strip text: the hint word followed by the console-button glyph,
@@ -34,9 +34,9 @@ namespace FenriRo.Features.Hub.Domain
         {
             // hint "Open" with glyph "X" gives "Open <mspace=0.6em> X</mspace>"; the space before
             // the glyph sits inside the monospace span.
-            string __result = hint + " <mspace=0.6em> " + glyph + "</mspace>";
-            if (CoreLog.IsOn()) CoreLog.Verbose(nameof(KeyHintRules) + ".PadRowText: returns " + CoreLog.Shown(__result));
-            return __result;
+            string text = hint + " <mspace=0.6em> " + glyph + "</mspace>";
+            if (CoreLog.IsOn()) CoreLog.Verbose(nameof(KeyHintRules) + ".PadRowText: returns " + CoreLog.Shown(text));
+            return text;
         }
     }
 }

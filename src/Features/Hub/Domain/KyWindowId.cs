@@ -18,9 +18,9 @@ namespace FenriRo.Features.Hub.Domain
             // a blank part on either side gives null, which callers treat as a refusal.
             if (string.IsNullOrWhiteSpace(modGuid) || string.IsNullOrWhiteSpace(id)) { if (CoreLog.Due(nameof(KyWindowId) + ".Make:16", 2.0)) CoreLog.Every(nameof(KyWindowId) + ".Make:16", 2.0, nameof(KyWindowId) + ".Make: returns null (line 16)"); return null; }
             // both parts are trimmed: " m " and "w" give "m:w".
-            string __r = modGuid.Trim() + ":" + id.Trim();
-            if (CoreLog.Due(nameof(KyWindowId) + ".Make:17", 2.0)) CoreLog.Every(nameof(KyWindowId) + ".Make:17", 2.0, nameof(KyWindowId) + ".Make: returns " + CoreLog.Shown(__r) + " (line 17)");
-            return __r;
+            string fullId = modGuid.Trim() + ":" + id.Trim();
+            if (CoreLog.Due(nameof(KyWindowId) + ".Make:17", 2.0)) CoreLog.Every(nameof(KyWindowId) + ".Make:17", 2.0, nameof(KyWindowId) + ".Make: returns " + CoreLog.Shown(fullId) + " (line 17)");
+            return fullId;
         }
     }
 }

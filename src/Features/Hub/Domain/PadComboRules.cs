@@ -49,11 +49,11 @@ namespace FenriRo.Features.Hub.Domain
         {
             // only the held names are sorted; the press stays apart, so "JoyButtonA+JoyButtonB"
             // gives "joybuttona>joybuttonb" and differs from "JoyButtonB+JoyButtonA".
-            string __result = TryParse(text, out string[] held, out string press)
+            string key = TryParse(text, out string[] held, out string press)
                 ? string.Join("+", held.OrderBy(h => h, StringComparer.OrdinalIgnoreCase).Select(h => h.ToLowerInvariant())) + ">" + press.ToLowerInvariant()
                 : null;
-            if (CoreLog.On) CoreLog.Every(nameof(PadComboRules) + ".Key", 2.0, nameof(PadComboRules) + ".Key('" + text + "'): returns " + CoreLog.Shown(__result));
-            return __result;
+            if (CoreLog.On) CoreLog.Every(nameof(PadComboRules) + ".Key", 2.0, nameof(PadComboRules) + ".Key('" + text + "'): returns " + CoreLog.Shown(key));
+            return key;
         }
 
         // The combo labels that would collide with an earlier identical combo, each
@@ -82,9 +82,9 @@ namespace FenriRo.Features.Hub.Domain
         internal static string Shown(string text)
         {
             // the Short lookup ignores case, and a name not in it shows as written.
-            string __result = TryParse(text, out string[] held, out string press) ? string.Join(" + ", held.Concat(new[] { press }).Select(b => Short.TryGetValue(b, out string s) ? s : b)) : (Off);
-            if (CoreLog.On) CoreLog.Every(nameof(PadComboRules) + ".Shown", 2.0, nameof(PadComboRules) + ".Shown('" + text + "'): returns '" + __result + "'");
-            return __result;
+            string shown = TryParse(text, out string[] held, out string press) ? string.Join(" + ", held.Concat(new[] { press }).Select(b => Short.TryGetValue(b, out string s) ? s : b)) : (Off);
+            if (CoreLog.On) CoreLog.Every(nameof(PadComboRules) + ".Shown", 2.0, nameof(PadComboRules) + ".Shown('" + text + "'): returns '" + shown + "'");
+            return shown;
         }
 
         // The joined button-row glyphs for one binding's combos: null or empty
@@ -93,9 +93,9 @@ namespace FenriRo.Features.Hub.Domain
         internal static string JoinGlyphs(IReadOnlyList<string> glyphs)
         {
             // a null list gives "".
-            string __result = glyphs == null ? "" : string.Join(" + ", glyphs.Where(g => !string.IsNullOrEmpty(g)));
-            if (CoreLog.On) CoreLog.Every(nameof(PadComboRules) + ".JoinGlyphs", 2.0, $"{nameof(PadComboRules)}.JoinGlyphs: {(glyphs == null ? 0 : glyphs.Count)} glyph(s) -> '{__result}'");
-            return __result;
+            string joined = glyphs == null ? "" : string.Join(" + ", glyphs.Where(g => !string.IsNullOrEmpty(g)));
+            if (CoreLog.On) CoreLog.Every(nameof(PadComboRules) + ".JoinGlyphs", 2.0, $"{nameof(PadComboRules)}.JoinGlyphs: {(glyphs == null ? 0 : glyphs.Count)} glyph(s) -> '{joined}'");
+            return joined;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace FenriRo.Features.Hub.Domain {
     internal static int Next(
         IReadOnlyList<PadBox> boxes, int current, PadDir dir) {
       if (boxes == null || boxes.Count == 0) { if (CoreLog.On) CoreLog.Every("PadRules.Next:61", 2, $"PadRules.Next: returns -1 (line 61) - inputs (boxes={boxes}, current={current}, dir={dir})"); return -1; }
-      if (current < 0 || current >= boxes.Count) { int result___ = First(boxes); if (CoreLog.On) CoreLog.Every("PadRules.Next:62", 2, $"PadRules.Next: returns {result___} (line 62)"); return result___; }
+      if (current < 0 || current >= boxes.Count) { int first = First(boxes); if (CoreLog.On) CoreLog.Every("PadRules.Next:62", 2, $"PadRules.Next: returns {first} (line 62)"); return first; }
 
       PadBox from = boxes[current];
       int best = Best(boxes, current, dir, from);
@@ -93,7 +93,7 @@ namespace FenriRo.Features.Hub.Domain {
         ? to.CenterX - from.CenterX
         : from.CenterX - to.CenterX;
       // Anything less than Ahead in front (behind or level) is ruled out.
-      if (ahead < Ahead) { var result___ = float.MaxValue; if (CoreLog.On) CoreLog.Every("PadRules.Score:88", 2, $"PadRules.Score: returns {result___} (line 88)"); return result___; }
+      if (ahead < Ahead) { var ruledOut = float.MaxValue; if (CoreLog.On) CoreLog.Every("PadRules.Score:88", 2, $"PadRules.Score: returns {ruledOut} (line 88)"); return ruledOut; }
       bool overlap = vertical
         ? to.X < from.X + from.W && from.X < to.X + to.W
         : to.Y < from.Y + from.H && from.Y < to.Y + to.H;
@@ -162,11 +162,11 @@ namespace FenriRo.Features.Hub.Domain {
         float heldBefore, float heldNow, float delay, float interval) {
       if (CoreLog.On) CoreLog.Every($"PadRules.RepeatFires", 2, $"PadRules.RepeatFires(heldBefore={heldBefore}, heldNow={heldNow}, delay={delay}, interval={interval})");
       // Not held: never fires.
-      if (heldNow <= 0) { var result___ = heldNow > 0; if (CoreLog.On) CoreLog.Every("PadRules.RepeatFires:129", 2, $"PadRules.RepeatFires: returns {result___} (line 129)"); return result___; }
+      if (heldNow <= 0) { var fires = heldNow > 0; if (CoreLog.On) CoreLog.Every("PadRules.RepeatFires:129", 2, $"PadRules.RepeatFires: returns {fires} (line 129)"); return fires; }
       // First round of a hold: the press itself fires.
-      if (heldBefore <= 0) { var result___ = heldNow > 0; if (CoreLog.On) CoreLog.Every("PadRules.RepeatFires:130", 2, $"PadRules.RepeatFires: returns {result___} (line 130)"); return result___; }
+      if (heldBefore <= 0) { var fires = heldNow > 0; if (CoreLog.On) CoreLog.Every("PadRules.RepeatFires:130", 2, $"PadRules.RepeatFires: returns {fires} (line 130)"); return fires; }
       // Before the delay, or with no positive interval, no repeat fires.
-      if (heldNow < delay || interval <= 0) { var result___ = heldNow < 0; if (CoreLog.On) CoreLog.Every("PadRules.RepeatFires:131", 2, $"PadRules.RepeatFires: returns {result___} (line 131)"); return result___; }
+      if (heldNow < delay || interval <= 0) { var fires = heldNow < 0; if (CoreLog.On) CoreLog.Every("PadRules.RepeatFires:131", 2, $"PadRules.RepeatFires: returns {fires} (line 131)"); return fires; }
       // This is the tick reached at the previous round, or -1 while still before the delay.
       // Example with delay 0.5 and interval 0.1: 0.45 to 0.52 goes from -1 to tick 0 and fires.
       // 0.52 to 0.75 goes from 0 to 2 and fires once, not twice.

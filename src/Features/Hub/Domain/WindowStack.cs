@@ -94,7 +94,7 @@ namespace FenriRo.Features.Hub.Domain {
       string top = _ids[_ids.Count - 1];
       // Going through Close means closing the last window fires AnyOpenChanged(false).
       Close(top);
-      var result = top; if (CoreLog.IsOn()) CoreLog.Verbose($"WindowStack.CloseTop: returns {CoreLog.Shown(result)} (line 84)"); return result;
+      if (CoreLog.IsOn()) CoreLog.Verbose($"WindowStack.CloseTop: returns {CoreLog.Shown(top)} (line 84)"); return top;
     }
 
     static bool Valid(string id) {

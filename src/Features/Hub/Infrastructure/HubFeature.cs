@@ -20,7 +20,7 @@ internal sealed class HubFeature : IFeature
     public bool IsEnabled()
     {
         ModLog.Every("HubFeature.IsEnabled:22", 2, "HubFeature.IsEnabled returns");
-        return true;
+        return AlwaysOn;
     }
 
     public bool Start()

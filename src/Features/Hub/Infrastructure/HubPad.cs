@@ -203,7 +203,7 @@ namespace FenriRo.Features.Hub.Infrastructure
             string text = ModSettings.HubPadCombo != null ? ModSettings.HubPadCombo.Value : "JoyLTrigger+JoyLBumper+JoyBack";
             // "None", compared case-insensitively, disables the combo. While a key capture blocks
             // input, the captured keys cannot toggle the hub.
-            if (!current() || KeyCapture.Blocks || !ComboPressed(text))
+            if (!enabled() || KeyCapture.Blocks || !ComboPressed(text))
             {
                 if (CoreLog.On)
                     ModLog.Every("HubPad.CheckCombo:93", 2.0, "HubPad.CheckCombo: returns False (line 93)");
@@ -216,7 +216,7 @@ namespace FenriRo.Features.Hub.Infrastructure
             // Returns true whether the hub opened or closed.
             return true;
 
-            bool current() => !string.Equals(text, "None", StringComparison.OrdinalIgnoreCase);
+            bool enabled() => !string.Equals(text, "None", StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool ComboPressed(string text)
@@ -258,10 +258,10 @@ namespace FenriRo.Features.Hub.Infrastructure
             // An open list takes priority over the front window. With no root, the front window is
             // used.
             VisualElement dropdown = UiKit.Root?.Q(DropdownName);
-            VisualElement find = dropdown ?? KyWindows.FrontElement();
+            VisualElement scope = dropdown ?? KyWindows.FrontElement();
             if (CoreLog.On)
-                ModLog.Every("HubPad.Scope:133", 2.0, $"HubPad.Scope: returns {find} (line 133)");
-            return find;
+                ModLog.Every("HubPad.Scope:133", 2.0, $"HubPad.Scope: returns {scope} (line 133)");
+            return scope;
         }
 
         /// <summary>

@@ -120,14 +120,14 @@ namespace FenriRo.Features.Hub.Infrastructure
             if ((int)key >= (int)KeyCode.Alpha0 && (int)key <= (int)KeyCode.Alpha9)
             {
                 int digit = (int)key - (int)KeyCode.Alpha0;
-                string __r = digit.ToString();
-                if (CoreLog.Due(nameof(KeyCaptureRules) + ".KeyName:64", 2.0)) ModLog.Every(nameof(KeyCaptureRules) + ".KeyName:64", 2.0, nameof(KeyCaptureRules) + ".KeyName: returns " + CoreLog.Shown(__r) + " (line 64)");
-                return __r;
+                string digitName = digit.ToString();
+                if (CoreLog.Due(nameof(KeyCaptureRules) + ".KeyName:64", 2.0)) ModLog.Every(nameof(KeyCaptureRules) + ".KeyName:64", 2.0, nameof(KeyCaptureRules) + ".KeyName: returns " + CoreLog.Shown(digitName) + " (line 64)");
+                return digitName;
             }
             // every other key shows its enum name, so a modifier reads as "LeftControl".
-            string __r2 = key.ToString();
-            if (CoreLog.Due(nameof(KeyCaptureRules) + ".KeyName:65", 2.0)) ModLog.Every(nameof(KeyCaptureRules) + ".KeyName:65", 2.0, nameof(KeyCaptureRules) + ".KeyName: returns " + CoreLog.Shown(__r2) + " (line 65)");
-            return __r2;
+            string name = key.ToString();
+            if (CoreLog.Due(nameof(KeyCaptureRules) + ".KeyName:65", 2.0)) ModLog.Every(nameof(KeyCaptureRules) + ".KeyName:65", 2.0, nameof(KeyCaptureRules) + ".KeyName: returns " + CoreLog.Shown(name) + " (line 65)");
+            return name;
         }
 
         // "Ctrl + Alt + K", or "(none)" when nothing is captured.
@@ -146,9 +146,9 @@ namespace FenriRo.Features.Hub.Infrastructure
                 foreach (KeyCode modifier in modifiers) parts.Add(KeyName(modifier));
             }
             parts.Add(KeyName(main));
-            string __r = string.Join(" + ", parts.ToArray());
-            if (CoreLog.Due(nameof(KeyCaptureRules) + ".ShortcutText:76", 2.0)) ModLog.Every(nameof(KeyCaptureRules) + ".ShortcutText:76", 2.0, nameof(KeyCaptureRules) + ".ShortcutText: returns " + CoreLog.Shown(__r) + " (line 76)");
-            return __r;
+            string text = string.Join(" + ", parts.ToArray());
+            if (CoreLog.Due(nameof(KeyCaptureRules) + ".ShortcutText:76", 2.0)) ModLog.Every(nameof(KeyCaptureRules) + ".ShortcutText:76", 2.0, nameof(KeyCaptureRules) + ".ShortcutText: returns " + CoreLog.Shown(text) + " (line 76)");
+            return text;
         }
     }
 }

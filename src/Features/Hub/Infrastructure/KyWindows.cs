@@ -169,9 +169,9 @@ namespace FenriRo.Features.Hub.Infrastructure
             // launcher is not touched, and the count is the windows open at the start.
             List<string> open = new List<string>(Windows.Keys);
             foreach (string id in open) Remove(id, why);
-            int __r = open.Count;
-            if (CoreLog.Due(nameof(KyWindows) + ".CloseAll:103", 2.0)) ModLog.Every(nameof(KyWindows) + ".CloseAll:103", 2.0, nameof(KyWindows) + ".CloseAll: returns " + CoreLog.Shown(__r) + " (line 103)");
-            return __r;
+            int count = open.Count;
+            if (CoreLog.Due(nameof(KyWindows) + ".CloseAll:103", 2.0)) ModLog.Every(nameof(KyWindows) + ".CloseAll:103", 2.0, nameof(KyWindows) + ".CloseAll: returns " + CoreLog.Shown(count) + " (line 103)");
+            return count;
         }
     }
 }

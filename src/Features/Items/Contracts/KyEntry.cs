@@ -66,22 +66,22 @@ public sealed class KyEntry
         if ((Object)itemDrop != (Object)null)
         {
             var icons = itemDrop.m_itemData.m_shared.m_icons;
-            var retIcons = icons != null && icons.Length > 0 ? icons[0] : null;
-            if (CoreLog.On) ModLog.Verbose($"KyEntry.LiveIcon: returns {CoreLog.Shown(retIcons)} (line 53)");
-            return retIcons;
+            var icon = icons != null && icons.Length > 0 ? icons[0] : null;
+            if (CoreLog.On) ModLog.Verbose($"KyEntry.LiveIcon: returns {CoreLog.Shown(icon)} (line 53)");
+            return icon;
         }
 
         var piece = PrefabObject.GetComponent<Piece>();
         if ((Object)piece != (Object)null)
         {
-            Sprite retIconOut = piece.m_icon;
-            if (CoreLog.On) ModLog.Verbose($"KyEntry.LiveIcon: returns {CoreLog.Shown(retIconOut)} (line 56)");
-            return retIconOut;
+            Sprite pieceIcon = piece.m_icon;
+            if (CoreLog.On) ModLog.Verbose($"KyEntry.LiveIcon: returns {CoreLog.Shown(pieceIcon)} (line 56)");
+            return pieceIcon;
         }
 
-        Sprite retCallToDeposit = DepositIcon(PrefabObject);
-        if (CoreLog.On) ModLog.Verbose($"KyEntry.LiveIcon: returns {CoreLog.Shown(retCallToDeposit)} (line 57)");
-        return retCallToDeposit;
+        Sprite depositIcon = DepositIcon(PrefabObject);
+        if (CoreLog.On) ModLog.Verbose($"KyEntry.LiveIcon: returns {CoreLog.Shown(depositIcon)} (line 57)");
+        return depositIcon;
     }
 
     /// <summary>
@@ -95,8 +95,8 @@ public sealed class KyEntry
             ? pickable.m_itemPrefab.GetComponent<ItemDrop>()
             : null;
         var icons = (Object)drop != (Object)null ? drop.m_itemData.m_shared.m_icons : null;
-        var retDepositOut = icons != null && icons.Length > 0 ? icons[0] : null;
-        if (CoreLog.Due("KyEntry.DepositIcon:67")) ModLog.Every("KyEntry.DepositIcon:67", 2, $"KyEntry.DepositIcon: returns {CoreLog.Shown(retDepositOut)} (line 67)");
-        return retDepositOut;
+        var icon = icons != null && icons.Length > 0 ? icons[0] : null;
+        if (CoreLog.Due("KyEntry.DepositIcon:67")) ModLog.Every("KyEntry.DepositIcon:67", 2, $"KyEntry.DepositIcon: returns {CoreLog.Shown(icon)} (line 67)");
+        return icon;
     }
 }

@@ -96,14 +96,13 @@ public static class KyItems
             // Before the first Refresh no Changed is raised. Refresh raises it once, with the full
             // list.
             if (Ready) RaiseChanged();
-            var retVResultOk = KyResult.Ok(id, listed ? "" : "listed already");
-            if (CoreLog.On) ModLog.Verbose($"KyItems.Contribute: returns {CoreLog.Shown(retVResultOk)} (line 89)");
-            return retVResultOk;
+            var accepted = KyResult.Ok(id, listed ? "" : "listed already");
+            if (CoreLog.On) ModLog.Verbose($"KyItems.Contribute: returns {CoreLog.Shown(accepted)} (line 89)");
+            return accepted;
         }
 
-        var retRefusedOut = refused;
-        if (CoreLog.On) ModLog.Verbose($"KyItems.Contribute: returns {CoreLog.Shown(retRefusedOut)} (line 68)");
-        return retRefusedOut;
+        if (CoreLog.On) ModLog.Verbose($"KyItems.Contribute: returns {CoreLog.Shown(refused)} (line 68)");
+        return refused;
     }
 
     /// <summary>
@@ -121,14 +120,14 @@ public static class KyItems
         var recorded = Book.Add(new ContributionRecord(id, c.ModGuid, c.Prefab.name));
         if (!recorded.IsSuccess)
         {
-            var retRefused = Refuse(id, recorded.Reason);
-            if (CoreLog.On) ModLog.Verbose($"KyItems.Contribute: returns {CoreLog.Shown(retRefused)} (line 74)");
-            return retRefused;
+            var refusedBook = Refuse(id, recorded.Reason);
+            if (CoreLog.On) ModLog.Verbose($"KyItems.Contribute: returns {CoreLog.Shown(refusedBook)} (line 74)");
+            return refusedBook;
         }
 
-        var retVResultOk = RegisterGame(c, id);
-        if (CoreLog.On) ModLog.Verbose($"KyItems.Admit: '{id}' result {CoreLog.Shown(retVResultOk)}");
-        return retVResultOk;
+        var registered = RegisterGame(c, id);
+        if (CoreLog.On) ModLog.Verbose($"KyItems.Admit: '{id}' result {CoreLog.Shown(registered)}");
+        return registered;
     }
 
     private static KyResult Vet(KyContribution c, out string id)
@@ -184,9 +183,9 @@ public static class KyItems
             if (Ready) RaiseChanged();
         }
 
-        var retNotContainsRecord = FindById(id) == null && !Book.Contains(id);
-        if (CoreLog.On) ModLog.Verbose($"KyItems.Withdraw: returns {CoreLog.Shown(retNotContainsRecord)} (line 106)");
-        return retNotContainsRecord;
+        var gone = FindById(id) == null && !Book.Contains(id);
+        if (CoreLog.On) ModLog.Verbose($"KyItems.Withdraw: returns {CoreLog.Shown(gone)} (line 106)");
+        return gone;
     }
 
     /// <summary>
@@ -213,9 +212,8 @@ public static class KyItems
             if (added && Ready) RaiseChanged();
         }
 
-        var retAddedOut = added;
-        if (CoreLog.On) ModLog.Verbose($"KyItems.Register: returns {CoreLog.Shown(retAddedOut)} (line 126)");
-        return retAddedOut;
+        if (CoreLog.On) ModLog.Verbose($"KyItems.Register: returns {CoreLog.Shown(added)} (line 126)");
+        return added;
     }
 
     /// <summary>
@@ -225,9 +223,8 @@ public static class KyItems
     {
         if (_hooked)
         {
-            var retHookedOut = _hooked;
-            if (CoreLog.Due("KyItems.Init:135")) ModLog.Every("KyItems.Init:135", 2, $"KyItems.Init: returns {CoreLog.Shown(retHookedOut)} (line 135)");
-            return retHookedOut;
+            if (CoreLog.Due("KyItems.Init:135")) ModLog.Every("KyItems.Init:135", 2, $"KyItems.Init: returns {CoreLog.Shown(_hooked)} (line 135)");
+            return _hooked;
         }
 
         _hooked = Game.Hook(Refresh);

@@ -51,19 +51,19 @@ namespace FenriRo.Features.Items.Domain
         // on success, Value is the new Count; a rejection carries the reason.
         internal OperationResponse<int> Add(ContributionRecord record)
         {
-            if (CoreLog.Due("ContributionBook.Add", 2.0)) CoreLog.Every("ContributionBook.Add", 2.0, "ContributionBook.Add(record=" + CoreLog.Shown((object)record) + ")");
+            if (CoreLog.Due("ContributionBook.Add", 2.0)) CoreLog.Every("ContributionBook.Add", 2.0, "ContributionBook.Add(record=" + CoreLog.Shown(record) + ")");
             // Checks run in this order: empty prefab, then taken id, then taken prefab. A record
             // that collides on both id and prefab is reported for its id.
-            if (string.IsNullOrEmpty(record.Prefab)) { var return26 = OperationResponse<int>.Rejected(NoPrefab); if (CoreLog.Due("ContributionBook.Add:33", 2.0)) CoreLog.Every("ContributionBook.Add:33", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown((object)return26) + " (line 33)"); return return26; }
-            if (_byId.TryGetValue(record.Id, out ContributionRecord taken)) { var return28 = OperationResponse<int>.Rejected("the id '" + record.Id + "' is already registered by " + taken.ModGuid); if (CoreLog.Due("ContributionBook.Add:35", 2.0)) CoreLog.Every("ContributionBook.Add:35", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown((object)return28) + " (line 35)"); return return28; }
-            if (_idByPrefab.TryGetValue(record.Prefab, out string own)) { var return30 = OperationResponse<int>.Rejected("the prefab '" + record.Prefab + "' is already contributed as '" + own + "'"); if (CoreLog.Due("ContributionBook.Add:37", 2.0)) CoreLog.Every("ContributionBook.Add:37", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown((object)return30) + " (line 37)"); return return30; }
+            if (string.IsNullOrEmpty(record.Prefab)) { var rejected = OperationResponse<int>.Rejected(NoPrefab); if (CoreLog.Due("ContributionBook.Add:33", 2.0)) CoreLog.Every("ContributionBook.Add:33", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown(rejected) + " (line 33)"); return rejected; }
+            if (_byId.TryGetValue(record.Id, out ContributionRecord taken)) { var rejected = OperationResponse<int>.Rejected("the id '" + record.Id + "' is already registered by " + taken.ModGuid); if (CoreLog.Due("ContributionBook.Add:35", 2.0)) CoreLog.Every("ContributionBook.Add:35", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown(rejected) + " (line 35)"); return rejected; }
+            if (_idByPrefab.TryGetValue(record.Prefab, out string own)) { var rejected = OperationResponse<int>.Rejected("the prefab '" + record.Prefab + "' is already contributed as '" + own + "'"); if (CoreLog.Due("ContributionBook.Add:37", 2.0)) CoreLog.Every("ContributionBook.Add:37", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown(rejected) + " (line 37)"); return rejected; }
             // Both maps are written together, because Remove finds the prefab through the stored
             // record.
             _byId[record.Id] = record;
             _idByPrefab[record.Prefab] = record.Id;
-            var return32 = OperationResponse<int>.Success(_byId.Count);
-            if (CoreLog.Due("ContributionBook.Add:40", 2.0)) CoreLog.Every("ContributionBook.Add:40", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown((object)return32) + " (line 40)");
-            return return32;
+            var accepted = OperationResponse<int>.Success(_byId.Count);
+            if (CoreLog.Due("ContributionBook.Add:40", 2.0)) CoreLog.Every("ContributionBook.Add:40", 2.0, "ContributionBook.Add: returns " + CoreLog.Shown(accepted) + " (line 40)");
+            return accepted;
         }
 
         // true when the id is no longer registered afterwards.
@@ -74,9 +74,9 @@ namespace FenriRo.Features.Items.Domain
             // A null or unknown id changes nothing and still returns true, since it is not
             // registered afterwards.
             if (id != null && _byId.TryGetValue(id, out gone)) { _byId.Remove(id); _idByPrefab.Remove(gone.Prefab); }
-            var return42 = !Contains(id);
-            if (CoreLog.Due("ContributionBook.Remove:49", 2.0)) CoreLog.Every("ContributionBook.Remove:49", 2.0, "ContributionBook.Remove: returns " + CoreLog.Shown((object)return42) + " (line 49)");
-            return return42;
+            var removed = !Contains(id);
+            if (CoreLog.Due("ContributionBook.Remove:49", 2.0)) CoreLog.Every("ContributionBook.Remove:49", 2.0, "ContributionBook.Remove: returns " + CoreLog.Shown(removed) + " (line 49)");
+            return removed;
         }
 
         // a record with only the id set when the id is unknown.
@@ -86,9 +86,9 @@ namespace FenriRo.Features.Items.Domain
             ContributionRecord found = default(ContributionRecord);
             // For an unknown id the result has ModGuid and Prefab empty and a null id becomes "",
             // so an empty Prefab marks "not found".
-            var return52 = id != null && _byId.TryGetValue(id, out found) ? found : new ContributionRecord(id, "", "");
-            if (CoreLog.Due("ContributionBook.Find:57", 2.0)) CoreLog.Every("ContributionBook.Find:57", 2.0, "ContributionBook.Find: returns " + CoreLog.Shown((object)return52) + " (line 57)");
-            return return52;
+            var record = id != null && _byId.TryGetValue(id, out found) ? found : new ContributionRecord(id, "", "");
+            if (CoreLog.Due("ContributionBook.Find:57", 2.0)) CoreLog.Every("ContributionBook.Find:57", 2.0, "ContributionBook.Find: returns " + CoreLog.Shown(record) + " (line 57)");
+            return record;
         }
     }
 }

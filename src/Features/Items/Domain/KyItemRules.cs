@@ -23,9 +23,9 @@ internal static class KyItemRules
         if (Due("KyItemRules.IsUserGuid")) Every("KyItemRules.IsUserGuid", 2, $"KyItemRules.IsUserGuid(guid={Shown(guid)})");
         // The GUID must be longer than the prefix, so a bare 'com.kydldev.' is refused. The prefix
         // match ignores case.
-        var retStoresOk = guid != null && guid.Length > GuidPrefix.Length && guid.StartsWith(GuidPrefix, StringComparison.OrdinalIgnoreCase);
-        if (Due("KyItemRules.IsUserGuid:20")) Every("KyItemRules.IsUserGuid:20", 2, $"KyItemRules.IsUserGuid: returns {Shown(retStoresOk)} (line 20)");
-        return retStoresOk;
+        var isUser = guid != null && guid.Length > GuidPrefix.Length && guid.StartsWith(GuidPrefix, StringComparison.OrdinalIgnoreCase);
+        if (Due("KyItemRules.IsUserGuid:20")) Every("KyItemRules.IsUserGuid:20", 2, $"KyItemRules.IsUserGuid: returns {Shown(isUser)} (line 20)");
+        return isUser;
     }
 
     internal static string ModId(string guid)
@@ -41,41 +41,41 @@ internal static class KyItemRules
         if (IsOn()) Verbose($"KyItemRules.ValidateId(id={Shown(id)}, modGuid={Shown(modGuid)})");
         // On success the value is the trimmed, lower-cased id, e.g. ' Forge:Anvil' becomes
         // 'forge:anvil'. Callers must store this value, not the raw id.
-        var retValidateId = Why(id, modGuid) is { } reason
+        var validated = Why(id, modGuid) is { } reason
             ? OperationResponse<string>.Rejected(reason)
             : OperationResponse<string>.Success(id.Trim().ToLowerInvariant());
-        if (IsOn()) Verbose($"KyItemRules.ValidateId: returns {Shown(retValidateId)}");
-        return retValidateId;
+        if (IsOn()) Verbose($"KyItemRules.ValidateId: returns {Shown(validated)}");
+        return validated;
     }
 
     private static string Why(string id, string modGuid)
     {
-        string whyRet;
+        string reason;
         // The order of these checks decides which reason is reported when several apply.
-        if (string.IsNullOrEmpty(id)) whyRet = NoId;
-        else if (string.IsNullOrEmpty(modGuid)) whyRet = NoMod;
-        else if (!IsUserGuid(modGuid)) whyRet = NotUserMod;
-        else whyRet = WhyIdIsBad(id.Trim().ToLowerInvariant(), modGuid);
-        if (IsOn()) Verbose($"KyItemRules.Why: {Shown(whyRet)}");
-        return whyRet;
+        if (string.IsNullOrEmpty(id)) reason = NoId;
+        else if (string.IsNullOrEmpty(modGuid)) reason = NoMod;
+        else if (!IsUserGuid(modGuid)) reason = NotUserMod;
+        else reason = WhyIdIsBad(id.Trim().ToLowerInvariant(), modGuid);
+        if (IsOn()) Verbose($"KyItemRules.Why: {Shown(reason)}");
+        return reason;
     }
 
     private static string WhyIdIsBad(string lower, string modGuid)
     {
         var colon = lower.IndexOf(':');
-        string retBad = null;
-        if (ShapeIsBad(lower, colon)) retBad = BadShape;
+        string reason = null;
+        if (ShapeIsBad(lower, colon)) reason = BadShape;
         else
         {
             var modPart = lower.Substring(0, colon);
             var item = lower.Substring(colon + 1);
             var owner = ModId(modGuid);
             // Both sides are lower case here, so 'Forge:x' from 'com.kydldev.forge' matches.
-            if (modPart != owner) retBad = "the id namespace '" + modPart + "' is not the owning mod '" + owner + "'";
-            else if (System.Linq.Enumerable.Any(item, ch => !GoodChar(ch))) retBad = BadChars;
+            if (modPart != owner) reason = "the id namespace '" + modPart + "' is not the owning mod '" + owner + "'";
+            else if (System.Linq.Enumerable.Any(item, ch => !GoodChar(ch))) reason = BadChars;
         }
-        if (IsOn()) Verbose($"KyItemRules.WhyIdIsBad: {Shown(retBad)}");
-        return retBad;
+        if (IsOn()) Verbose($"KyItemRules.WhyIdIsBad: {Shown(reason)}");
+        return reason;
     }
 
     private static bool ShapeIsBad(string lower, int colon)

@@ -42,17 +42,16 @@ namespace FenriRo.Features.Items.Infrastructure
         {
             if (CoreLog.Due("KyItemsModel.Find", 2.0)) ModLog.Every("KyItemsModel.Find", 2.0, $"KyItemsModel.Find(prefab={CoreLog.Shown(prefab)})");
             if (prefab == null) { if (CoreLog.Due("KyItemsModel.Find:42", 2.0)) ModLog.Every("KyItemsModel.Find:42", 2.0, $"KyItemsModel.Find: returns null (line 42)"); return null; }
-            _byPrefab.TryGetValue(prefab, out KyEntry fin);
-            KyEntry return45 = fin;
-            if (CoreLog.Due("KyItemsModel.Find:45", 2.0)) ModLog.Every("KyItemsModel.Find:45", 2.0, $"KyItemsModel.Find: returns {CoreLog.Shown(return45)} (line 45)");
-            return return45;
+            _byPrefab.TryGetValue(prefab, out KyEntry found);
+            if (CoreLog.Due("KyItemsModel.Find:45", 2.0)) ModLog.Every("KyItemsModel.Find:45", 2.0, $"KyItemsModel.Find: returns {CoreLog.Shown(found)} (line 45)");
+            return found;
         }
 
         // a mod's own entries, case-insensitive on its guid
         internal IEnumerable<KyEntry> ByMod(string modGuid)
         {
             if (CoreLog.On) ModLog.Verbose("KyItemsModel.ByMod(modGuid=" + CoreLog.Shown(modGuid) + ")");
-            if (string.IsNullOrEmpty(modGuid)) { var return52 = Enumerable.Empty<KyEntry>(); if (CoreLog.On) ModLog.Verbose("KyItemsModel.ByMod: returns " + CoreLog.Shown(return52) + " (line 52)"); return return52; }
+            if (string.IsNullOrEmpty(modGuid)) { var none = Enumerable.Empty<KyEntry>(); if (CoreLog.On) ModLog.Verbose("KyItemsModel.ByMod: returns " + CoreLog.Shown(none) + " (line 52)"); return none; }
             // ToList takes a snapshot, so entries added later do not show up in a result already
             // returned. A null or empty guid yields an empty sequence.
             return _all.Where(e => string.Equals(e.ModGuid, modGuid, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -70,7 +69,7 @@ namespace FenriRo.Features.Items.Infrastructure
             _byPrefab.Clear();
             // Each entry goes back through Add, so the same prefab rules apply to the new set.
             foreach (var e in next._all.ToList()) Add(e);
-            var return65 = diff; if (CoreLog.Due("KyItemsModel.ReplaceWith:66", 2.0)) ModLog.Every("KyItemsModel.ReplaceWith:66", 2.0, $"KyItemsModel.ReplaceWith: returns {CoreLog.Shown(return65)} (line 66)"); return return65;
+            if (CoreLog.Due("KyItemsModel.ReplaceWith:66", 2.0)) ModLog.Every("KyItemsModel.ReplaceWith:66", 2.0, $"KyItemsModel.ReplaceWith: returns {CoreLog.Shown(diff)} (line 66)"); return diff;
         }
 
         // delegation only - the rule lives in Domain.KyItemRules
