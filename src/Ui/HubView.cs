@@ -229,7 +229,7 @@ namespace FenriRo.Ui
             tab.style.marginBottom = 3f;
             // No boxed tabs: the selected tab gets a fill, the others none.
             tab.style.backgroundColor = selected ? SelectedFill : Color.clear;
-            UiKit.Pad(tab, 6f, 14f);
+            UiKit.Pad(tab, 6f, PadH);
             // Square corners.
             UiKit.Radius(tab, 0f);
             // No box outline; only the bottom edge is drawn.

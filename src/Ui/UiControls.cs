@@ -419,7 +419,7 @@ namespace FenriRo.Ui
             VisualElement input = f.Q(null, UnityEngine.UIElements.TextField.inputUssClassName) ?? f;
             input.style.backgroundColor = UiKit.Track;
             input.style.color = UiKit.ValueColor;
-            input.style.fontSize = (float)size;
+            input.style.fontSize = size;
             UiKit.Borders(input, 1f, UiKit.Border);
             UiKit.Radius(input, 4f);
             UiKit.Pad(input, 5f, 8f);

@@ -256,7 +256,7 @@ namespace FenriRo.Ui {
 		// font, and Norse or else the first other font as a last resort.
 		// Returns a line for the log.
 		private static string LoadFonts() {
-			Font emoji = null, runic = null, notoSans = null;
+			Font emoji = null, norse = null, fallback = null;
 			_bodyFont = null;
 			foreach (var font in Resources.FindObjectsOfTypeAll<Font>()) {
 				if (font == null) continue;
@@ -265,23 +265,23 @@ namespace FenriRo.Ui {
 				// the emoji and Norse fonts.
 				if (name == TextFontName) _bodyFont = font;
 				else if (name == "NotoEmoji-Regular") emoji = font;
-				else if (name == "Norse") runic = font;
-				else if (notoSans == null) notoSans = font; // the first other font, the last resort
+				else if (name == "Norse") norse = font;
+				else if (fallback == null) fallback = font; // the first other font, the last resort
 			}
 
 			if (_bodyFont == null) { // the game has not got it
 				// Norse is preferred over the first other font. If both are null, Font() sets
 				// nothing and the engine default stays.
-				_bodyFont = runic != null ? runic : notoSans;
+				_bodyFont = norse != null ? norse : fallback;
 				UiLog.Warn("UiKit: font '" + TextFontName + "' is not loaded; using "
 					+ (_bodyFont != null ? "'" + _bodyFont.name + "'" : "no font (engine default)"));
 			}
 			// The title and body fonts are the same, so MakeAssets reuses the body asset and makes
 			// only one.
 			_titleFont = _bodyFont;
-			var asset = MakeAssets(emoji);
-			if (UiLog.On) UiLog.Verbose("UiKit.LoadFonts: returns " + UiLog.Shown(asset) + " (line 132)");
-			return asset;
+			var summary = MakeAssets(emoji);
+			if (UiLog.On) UiLog.Verbose("UiKit.LoadFonts: returns " + UiLog.Shown(summary) + " (line 132)");
+			return summary;
 		}
 
 		// Makes the font assets: the emoji one first, then the body and title ones
@@ -300,11 +300,11 @@ namespace FenriRo.Ui {
 			// This is the same object as the body asset whenever the fonts match, so changing one
 			// changes both.
 			_titleAsset = _titleFont == _bodyFont ? _bodyAsset : MakeAsset(_titleFont, emojiAsset);
-			var asset = "text font " + Describe(_bodyFont, _bodyAsset)
+			var summary = "text font " + Describe(_bodyFont, _bodyAsset)
 				+ ", title font " + Describe(_titleFont, _titleAsset)
 				+ ", emoji font " + Describe(emoji, emojiAsset);
-			if (UiLog.On) UiLog.Verbose("UiKit.MakeAssets: returns " + UiLog.Shown(asset) + " (line 143)");
-			return asset;
+			if (UiLog.On) UiLog.Verbose("UiKit.MakeAssets: returns " + UiLog.Shown(summary) + " (line 143)");
+			return summary;
 		}
 
 		// a font (and its asset) for the log
@@ -423,9 +423,9 @@ namespace FenriRo.Ui {
 			top.style.borderBottomWidth = 1f;
 			top.style.borderBottomColor = Border;
 			// The title, the drag point and the close X
-			var title_ = Label(title, TitleSize, TabColor, true);
-			title_.style.letterSpacing = 2f;
-			top.Add(title_);
+			var titleLabel = Label(title, TitleSize, TabColor, true);
+			titleLabel.style.letterSpacing = 2f;
+			top.Add(titleLabel);
 			// This is a Button, which is the only target the drag handler skips.
 			top.Add(UiControls.Button("X", onClose));
 			win.Add(top);
@@ -436,13 +436,13 @@ namespace FenriRo.Ui {
 			win.Add(body.Root);
 
 			// A null footer still gives an empty line with its margins.
-			var hint_ = Label(footer ?? "", SmallSize, TextDim);
-			hint_.style.alignSelf = Align.Center;
-			hint_.style.marginTop = 4f;
-			hint_.style.marginBottom = 8f;
+			var footerLabel = Label(footer ?? "", SmallSize, TextDim);
+			footerLabel.style.alignSelf = Align.Center;
+			footerLabel.style.marginTop = 4f;
+			footerLabel.style.marginBottom = 8f;
 			// The footer keeps its height when the window is short.
-			hint_.style.flexShrink = 0f;
-			win.Add(hint_);
+			footerLabel.style.flexShrink = 0f;
+			win.Add(footerLabel);
 			if (UiLog.On) UiLog.Verbose("UiKit.Window: returns " + UiLog.Shown(win) + " (line 350)");
 			return win;
 		}
@@ -478,12 +478,12 @@ namespace FenriRo.Ui {
 		private static void PlaceWindow(VisualElement target, Vector2 p) {
 			if (UiLog.On) UiLog.Verbose("UiKit.PlaceWindow(" + p + ")");
 			// the parent's size, for keeping at least part of the window inside it
-			var w = target.parent as VisualElement;
+			var parent = target.parent;
 			// The window keeps at least 80 px inside the parent on the left and right, and at
 			// least 40 px above the bottom. For example, with a 1920x1040 parent and a 760 px
 			// window, left stays in -680..1840 and top stays in 0..1000. With no parent, 2000 is
 			// the upper bound on both axes.
-			float right_limit = w != null ? w.resolvedStyle.width - 80f : 2000f, bottom_limit = w != null ? w.resolvedStyle.height - 40f : 2000f;
+			float right_limit = parent != null ? parent.resolvedStyle.width - 80f : 2000f, bottom_limit = parent != null ? parent.resolvedStyle.height - 40f : 2000f;
 			// resolvedStyle.width is the width from the last layout. Before the first layout it
 			// may not yet be 760.
 			target.style.left = Mathf.Clamp(p.x, -target.resolvedStyle.width + 80f, right_limit);

@@ -42,13 +42,13 @@ namespace FenriRo.Ui
         {
             if (UiLog.On) UiLog.Verbose($"Actions.Mark(element={element}, submit={submit}, adjust={adjust}, describe={describe})");
             // A null element is returned as is, and nothing is stored.
-            if (element == null) { var _r = element; if (UiLog.On) UiLog.Verbose($"Actions.Mark: returns {_r} (line 38)"); return _r; }
+            if (element == null) { if (UiLog.On) UiLog.Verbose($"Actions.Mark: returns {element} (line 38)"); return element; }
             element.AddToClassList(PadClass);
             // ConditionalWeakTable.Add throws on an existing key, so any earlier entry is removed
             // first. Remove on a missing key does nothing.
             Table.Remove(element);
             Table.Add(element, new Actions { OnSubmit = submit, OnAdjust = adjust, OnDescribe = describe });
-            { var _r = element; if (UiLog.On) UiLog.Verbose($"Actions.Mark: returns {_r} (line 42)"); return _r; }
+            { if (UiLog.On) UiLog.Verbose($"Actions.Mark: returns {element} (line 42)"); return element; }
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace FenriRo.Ui
         public static bool Submit(VisualElement element)
         {
             bool result = false;
-            if (element == null) { bool _r = result; if (UiLog.On) UiLog.Verbose($"Actions.Submit: returns {_r} (line 52)"); return _r; }
+            if (element == null) { if (UiLog.On) UiLog.Verbose($"Actions.Submit: returns {result} (line 52)"); return result; }
             // A marked submit takes precedence over built-in behaviour. A marked Button with a
             // null submit still falls back to the event below.
             if (Table.TryGetValue(element, out var a) && a.OnSubmit != null)
@@ -121,13 +121,13 @@ namespace FenriRo.Ui
             if (UiLog.On) UiLog.Verbose($"Actions.Describe(element={element})");
             // A null element is described as "nothing" rather than throwing.
             if (element == null) { if (UiLog.On) UiLog.Verbose($"Actions.Describe: returns \"nothing\" (line 81) - inputs (element={element})"); return "nothing"; }
-            if (Table.TryGetValue(element, out var a) && a.OnDescribe != null) { string _r = a.OnDescribe(); if (UiLog.On) UiLog.Verbose($"Actions.Describe: returns {_r} (line 82)"); return _r; }
+            if (Table.TryGetValue(element, out var a) && a.OnDescribe != null) { string marked = a.OnDescribe(); if (UiLog.On) UiLog.Verbose($"Actions.Describe: returns {marked} (line 82)"); return marked; }
             // A TextField shows its current value; other elements show their name.
             string name = element is TextField f ? f.value : element.name;
             // TextElements such as Label and Button show their text. For example, a Button with
             // text "OK" gives "Button 'OK'".
             string text = element is TextElement t ? t.text : name;
-            string _s = element.GetType().Name + " '" + text + "'"; if (UiLog.On) UiLog.Verbose($"Actions.Describe: returns {_s} (line 84)"); return _s;
+            string description = element.GetType().Name + " '" + text + "'"; if (UiLog.On) UiLog.Verbose($"Actions.Describe: returns {description} (line 84)"); return description;
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace FenriRo.Ui
         {
             if (UiLog.On) UiLog.Verbose($"Actions.Targets(scope={scope})");
             var result = new List<VisualElement>();
-            if (scope == null) { var _r = result; if (UiLog.On) UiLog.Verbose($"Actions.Targets: returns {_r} (line 92)"); return _r; }
+            if (scope == null) { if (UiLog.On) UiLog.Verbose($"Actions.Targets: returns {result} (line 92)"); return result; }
             // Results follow the order in which the query walks the tree.
             scope.Query<VisualElement>().ForEach(e =>
             {
@@ -146,7 +146,7 @@ namespace FenriRo.Ui
                 // skipped, so a marked row with its own buttons is a single target.
                 if ((e.ClassListContains(PadClass) || e is Button && !Inside(e)) && Shown(e)) result.Add(e);
             });
-            var _s = result; if (UiLog.On) UiLog.Verbose($"Actions.Targets: returns {_s} (line 97)"); return _s;
+            if (UiLog.On) UiLog.Verbose($"Actions.Targets: returns {result} (line 97)"); return result;
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace FenriRo.Ui
             if (UiLog.On) UiLog.Verbose($"Actions.Ring(target={target})");
             var parent = UiKit.Root;
             // Without a root the ring is left as it is and false is returned.
-            if (parent == null) { var _r = parent != null; if (UiLog.On) UiLog.Verbose($"Actions.Ring: returns {_r} (line 125)"); return _r; }
+            if (parent == null) { var showing = parent != null; if (UiLog.On) UiLog.Verbose($"Actions.Ring: returns {showing} (line 125)"); return showing; }
             // The ring is rebuilt whenever it is not a child of the current root, so it always
             // lives on the root in use.
             if (_ring == null || _ring.parent != parent)
@@ -230,7 +230,7 @@ namespace FenriRo.Ui
 
             bool visible = target != null && Shown(target);
             _ring.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
-            if (!visible) { var _r = visible; if (UiLog.On) UiLog.Verbose($"Actions.Ring: returns {_r} (line 136)"); return _r; }
+            if (!visible) { if (UiLog.On) UiLog.Verbose($"Actions.Ring: returns {visible} (line 136)"); return visible; }
             // The ring is absolutely positioned in the root, so the target's world bounds are
             // converted into root coordinates.
             var r = parent.WorldToLocal(target.worldBound);
@@ -242,7 +242,7 @@ namespace FenriRo.Ui
             _ring.style.height = r.height + 6f;
             // This keeps the ring drawn above elements added to the root after it.
             _ring.BringToFront();
-            { var _r = visible; if (UiLog.On) UiLog.Verbose($"Actions.Ring: returns {_r} (line 140)"); return _r; }
+            { if (UiLog.On) UiLog.Verbose($"Actions.Ring: returns {visible} (line 140)"); return visible; }
         }
 
         /// <summary>
@@ -258,9 +258,9 @@ namespace FenriRo.Ui
             for (var p = target?.parent; p != null && scroll == null; p = p.parent)
                 scroll = p.userData as UiScroll;
             if (scroll != null) scroll.Reveal(target);
-            bool _r = scroll != null;
-            if (UiLog.On) UiLog.Verbose($"Actions.Reveal: returns {_r} (line 150)");
-            return _r;
+            bool found = scroll != null;
+            if (UiLog.On) UiLog.Verbose($"Actions.Reveal: returns {found} (line 150)");
+            return found;
         }
 
         /// <summary>
@@ -278,9 +278,9 @@ namespace FenriRo.Ui
 
             // With no scroll found, nothing moves and false is returned.
             scroll?.ScrollBy(pixels);
-            bool _r = scroll != null;
-            if (UiLog.On) UiLog.Verbose($"Actions.Scroll: returns {_r} (line 161)");
-            return _r;
+            bool found = scroll != null;
+            if (UiLog.On) UiLog.Verbose($"Actions.Scroll: returns {found} (line 161)");
+            return found;
         }
     }
 }

@@ -107,9 +107,8 @@ namespace FenriRo.Ui
                     AddMark(Mathf.Clamp01(f));
             }
 
-            var input = new TextField();
-            _input = input;
-            input.maxLength = 8;
+            _input = new TextField();
+            _input.maxLength = 8;
             _input.style.width = 90;
             _input.style.flexShrink = 0;
             _input.style.marginLeft = 0;

@@ -126,12 +126,12 @@ namespace FenriRo.Ui {
     /// <summary>
     /// The fields can be written freely; only Clamp puts them back into range.
     /// </summary>
-    internal float Ambient = .22f;
+    internal float Ambient = AmbientDefault;
 
-    internal float FillLight = .25f;
+    internal float FillLight = FillLightDefault;
 
     internal float FrameHeight = FrameHeightDefault;
-    internal float KeyLight = .7f;
+    internal float KeyLight = KeyLightDefault;
     internal float Margin = MarginDefault;
 
     internal float PanLimit = PanLimitDefault;
