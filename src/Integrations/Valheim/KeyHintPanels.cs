@@ -254,9 +254,9 @@ namespace FenriRo.Integrations.Valheim
         private static GameObject Build(KeyHints hints, string item, KyKeyHints.Panel panel)
         {
             // Parented next to the game's own hint groups under the KeyHints object.
-            var message = UnityEngine.Object.Instantiate(hints.m_buildHints, hints.transform, false);
-            message.name = "FenriRo_KeyHints_" + item;
-            var input = message.GetComponent<UIInputHint>();
+            var copy = UnityEngine.Object.Instantiate(hints.m_buildHints, hints.transform, false);
+            copy.name = "FenriRo_KeyHints_" + item;
+            var input = copy.GetComponent<UIInputHint>();
             var keys = input?.m_mouseKeyboardHint?.transform;
             var gamepad = input?.m_gamepadHint?.transform;
             var gamepadMouse = input?.m_gamepadMouseHint?.transform;
@@ -300,7 +300,7 @@ namespace FenriRo.Integrations.Valheim
             }
 
             // Hidden until the item is held; Update switches it in.
-            message.SetActive(false);
+            copy.SetActive(false);
             // Cleared here, so Update does not rebuild the panel again on the next frame.
             panel.Dirty = false;
             ModLog.Verbose($"KeyHintPanels.Build: panel for '{item}' with {panel.Hints.Length} row(s), {dropped} dead layout " +
@@ -310,7 +310,7 @@ namespace FenriRo.Integrations.Valheim
             // Expected: one gamepad row per hint when there is a gamepad side and a template, else none.
             ModLog.Check("KeyHintPanels: gamepad rows built", padRows, gamepad != null && _basePad != null ? panel.Hints.Length : 0, 0, "rows");
 
-            return message;
+            return copy;
         }
 
         /// <summary>

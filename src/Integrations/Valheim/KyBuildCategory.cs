@@ -131,9 +131,9 @@ namespace FenriRo.Integrations.Valheim
         else
         {
           Array values = Enum.GetValues(typeof(Piece.PieceCategory));
-          string[] nmes = Enum.GetNames(typeof(Piece.PieceCategory));
-          for (int i = 0; i < nmes.Length && i < values.Length; i++)
-            if (nmes[i] == name)
+          string[] names = Enum.GetNames(typeof(Piece.PieceCategory));
+          for (int i = 0; i < names.Length && i < values.Length; i++)
+            if (names[i] == name)
             {
               found = (Piece.PieceCategory)values.GetValue(i);
               break;

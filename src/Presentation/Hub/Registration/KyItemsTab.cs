@@ -152,10 +152,9 @@ internal static class KyItemsTab
         toggle.style.flexShrink = 0f;
         toggle.style.marginLeft = 12f;
         row.Add(toggle);
-        var result = row;
         if (CoreLog.Due("KyItemsTab.Header:112"))
-            ModLog.Every("KyItemsTab.Header:112", $"KyItemsTab.Header: returns {CoreLog.Shown(result)} (line 112)");
-        return result;
+            ModLog.Every("KyItemsTab.Header:112", $"KyItemsTab.Header: returns {CoreLog.Shown(row)} (line 112)");
+        return row;
     }
     /// <summary>The grid-mode tile for one entry.</summary>
     private static ItemCard Card(KyEntry entry)
@@ -192,10 +191,9 @@ internal static class KyItemsTab
         item.Add(name);
         // Shows the prefab name when the entry has no id.
         item.Add(UiKit.Label($"{entry.Kind}  {(string.IsNullOrEmpty(entry.Id) ? entry.Prefab : entry.Id)}", 18f, UiKit.TextDim));
-        var result = item;
         if (CoreLog.Due("KyItemsTab.Row:134"))
-            ModLog.Every("KyItemsTab.Row:134", $"KyItemsTab.Row: returns {CoreLog.Shown(result)} (line 134)");
-        return result;
+            ModLog.Every("KyItemsTab.Row:134", $"KyItemsTab.Row: returns {CoreLog.Shown(item)} (line 134)");
+        return item;
     }
 
     /// <summary>Source mod filter for the page: a mod guid (string.Empty = every mod, default).</summary>
