@@ -5,7 +5,7 @@ namespace FenriRo.Core
     using FenriRo.Common;
 
     /// <summary>
-    /// Pure rules for custom skills (Valheim-common Skills/Skill.cs): the
+    /// Pure rules for custom skills: the
     /// game's skill-type number and its text-safe form. Kept free of Unity
     /// types so they can be tested without the game.
     /// </summary>
